@@ -111,7 +111,7 @@ namespace JALVOTRO.Engine
 			// Expects a sprite named "sprite_empty" among the definitions, as the lookup result is
 			// used without a check.
 			SimpleSprite sprite = engine.Data.GetPrototype<PrototypeSprite>("sprite_empty").GetSimpleSprite();
-			Image image = new Image(new ContentRectangle(0, 0, 700, height, 1), sprite);
+			UI.Control.Image image = new UI.Control.Image(new ContentRectangle(0, 0, 700, height, 1), sprite);
 			image.Color = Color.Black * 0.5f;
 			main_collection.Transfer(image);
 			// Moved to the bottom so the labels are drawn on top of it.

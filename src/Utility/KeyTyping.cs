@@ -102,7 +102,7 @@ namespace JALVOTRO.Utility
                     // adding a second one.
                     if (keys[i].Char == key)
                     {
-                        keys[i].Press();
+                        keys[i].Press(1);
                         return;
                     }
                 }

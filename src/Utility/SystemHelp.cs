@@ -10,4 +10,19 @@ public static class SystemHelp
     /// </summary>
     [DllImport("kernel32", SetLastError = true, CharSet = CharSet.Auto)]
     private static extern IntPtr LoadLibrary(string lpFileName);
+
+    /// <summary>
+    /// False where the library can't be loaded, also where there is no kernel32.
+    /// </summary>
+    public static bool TryLoadLibrary(string path)
+    {
+        try
+        {
+            return LoadLibrary(path) != IntPtr.Zero;
+        }
+        catch (DllNotFoundException)
+        {
+            return false;
+        }
+    }
 }

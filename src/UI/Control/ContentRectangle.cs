@@ -34,7 +34,7 @@ namespace JALVOTRO.UI.Control
             vertical_alignment = VerticalAlignment.Stretch
         };
 
-        public ContentRectangle(float x, float y, float width, float height, float zoom)
+        public ContentRectangle(float x, float y, float width, float height, float zoom = 1)
         {
             local = new ContentSize
             {

@@ -48,10 +48,14 @@ namespace JALVOTRO.UI.Control
         public virtual void Transfer(IControl item)
         {
             items.Transfer(item);
+            OnItemAdd?.Invoke();
         }
         public virtual bool Remove(IControl item)
         {
-            return items.Remove(item);
+            bool removed = items.Remove(item);
+            if (removed)
+                OnItemRemove?.Invoke();
+            return removed;
         }
         public virtual void MoveAbove(IControl a, IControl b)
         {

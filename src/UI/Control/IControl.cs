@@ -1,4 +1,5 @@
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using JALVOTRO.Drawing;
 using JALVOTRO.Utility;
 using STVisual.Utility;

@@ -115,7 +115,7 @@ namespace JALVOTRO.UI.Control
             if (content != null)
                 RemoveItem(content);
 
-            grid.Insert(control, 0, 0);
+            grid.Transfer(control, 0, 0);
             content = control;
 
             OnContentSet.Invoke();
