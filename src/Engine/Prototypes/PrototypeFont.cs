@@ -20,7 +20,7 @@ namespace JALVOTRO.Engine.Prototypes
 			{
 				//if the font is not local to the executable, look in the system fonts
 				if (!File.Exists(url))
-					url = Environment.GetFolderPath(Environment.SpecialFolder.Fonts) + "\\" + url;
+					url = Environment.GetFolderPath(Environment.SpecialFolder.Fonts) + Path.DirectorySeparatorChar + url;
 
 				font = new FreeFontSystem(url, definition.GetInt("size", 16));
 			}
