@@ -111,6 +111,7 @@ namespace JALVOTRO.Utility
 
             graphics.ApplyChanges();
             SizeChange(false);
+            OnFullScreenChange?.Invoke();
         }
         private System.Drawing.Rectangle GetDisplaySize()
         {
@@ -145,6 +146,7 @@ namespace JALVOTRO.Utility
 
             SizeChange(false);
             form.Activate();
+            OnFullScreenChange?.Invoke();
         }
         /// <summary>
         /// The bounds are always recorded. The back buffer is resized only when the size changed,
