@@ -91,7 +91,7 @@ namespace JALVOTRO.Drawing
 			// The buffers are reused if they already exist, so a rebuild only refills the index
 			// data.
 			if (DrawBatch<T, D>.index_buffer == null)
-				DrawBatch<T, D>.index_buffer = new IndexBuffer(device, typeof(ushort), index_max_size, BufferUsage.WriteOnly);
+				DrawBatch<T, D>.index_buffer = new IndexBuffer(device, IndexElementSize.SixteenBits, index_max_size, BufferUsage.WriteOnly);
 			DrawBatch<T, D>.index_buffer.SetData(DrawBatch<T, D>.indices, 0, DrawBatch<T, D>.indices.Length);
 
 			if (DrawBatch<T, D>.vertex_buffer == null)

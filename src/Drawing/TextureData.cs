@@ -39,7 +39,7 @@ namespace JALVOTRO.Drawing
 				Width = image.Width;
 				Height = image.Height;
 				data = new Color[Width * Height];
-				image.CopyPixelDataTo(System.Runtime.InteropServices.MemoryMarshal.Cast<Color, Rgba32>(data));
+				image.CopyPixelDataTo(System.Runtime.InteropServices.MemoryMarshal.Cast<Color, Rgba32>(data.AsSpan()));
 			}
 		}
 
