@@ -16,6 +16,8 @@ namespace JALVOTRO.Utility
 		{
 			Instance = instance;
 			Instance.IsLooped = loop;
+			// A new instance is at full volume; the item starts silent and rises to its target.
+			Instance.Volume = 0;
 		}
 
 		public void UpdateVolume(float step)
