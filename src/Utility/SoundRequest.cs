@@ -25,7 +25,7 @@ namespace JALVOTRO.Utility
 
             Instance = instance;
             Instance.Play();
-            Update(position, strength, screen_size, 1f);
+            Update(position, strength, screen_size, 0f);
         }
         public void Update(Vector2 position, float strength, Vector2 screen_size, float pitch)
         {
