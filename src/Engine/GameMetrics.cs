@@ -78,8 +78,8 @@ namespace JALVOTRO.Engine
 		{
 			fps.End();
 			//Triangles drawn
-			Triangles = engine.Device.Metrics.PrimitiveCount;
-			Draw_calls = engine.Device.Metrics.DrawCount;
+			Triangles += engine.Device.Metrics.PrimitiveCount;
+			Draw_calls += engine.Device.Metrics.DrawCount;
 		}
 		/// <summary>
 		/// Gets the used Vram
