@@ -127,7 +127,7 @@ namespace JALVOTRO.Drawing
 				if (_end >= settings.Count)
 				{
 					if (first_action == null)
-						Add(current_batch, settings, settings_pos, _end, 0, thread_reference);
+						Add(current_batch, settings, settings_pos, _end, _thread_pos, thread_reference);
 					else
 						workers.tasks.Add(() => Add(_batch, settings, _thread_last, _end, _thread_pos, thread_reference), true);
 					break;

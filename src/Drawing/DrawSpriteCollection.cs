@@ -125,7 +125,7 @@ namespace JALVOTRO.Drawing
 
             while(start > 0)
             {
-                if(items[start].sort_position > right)
+                if(items[start - 1].sort_position > right)
                 {
                     start--;
                     continue;
