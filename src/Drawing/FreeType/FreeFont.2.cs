@@ -292,7 +292,7 @@ namespace JALVOTRO.Drawing.FreeType {
 
 			// A tag needs at least one character between "<!" and ">". An empty "<!>" or an
 			// unterminated tag is treated as plain text.
-			if(i - pos > 2) {
+			if(i < text.Length && i - pos > 2) {
 				MarkupCode markup_code = MarkupCode.Get(text.Slice(pos + 2, i - pos - 2));
 				if(markup_code.Code_type == MarkupCode.Type.None)
 					return new MarkupCode();

@@ -18,9 +18,9 @@ public class FreeFont : IDisposable {
 		Scale = scale;
 		library = new Library();
 		face = new Face(library, path);
-		// Height is given in 26.6 fixed point at 100 dpi, so scale 768 means 12pt, or about 16.7
-		// pixels.
-		face.SetCharSize(0, scale, 0, 100);
+		// Height is given in points at 72 dpi, so scale is the em size in pixels, as FreeFontSystem
+		// takes it for the baseline and line spacing.
+		face.SetCharSize(0, scale, 0, 72);
 	}
 
 	public FreeFont(byte[] file, int scale) {
@@ -28,7 +28,7 @@ public class FreeFont : IDisposable {
 
 		library = new Library();
 		face = new Face(library, file, 0);
-		face.SetCharSize(0, scale, 0, 100);
+		face.SetCharSize(0, scale, 0, 72);
 	}
 
 	public void Dispose() {
