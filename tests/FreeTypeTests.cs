@@ -133,8 +133,10 @@ namespace JALVOTRO.Tests
 				// A glyph no font has shows the default character.
 				Assert.Equal(default_glyph, font['\uE000'].BoundsInTexture);
 
-				// With mono spacing every character advances by the width of mono_space's glyph.
+				// With mono spacing every character advances by the width of mono_space's glyph
+				// (glyphs hinted for mono, as PrototypeFont sets it).
 				font.mono_space = '0';
+				font.Font.load_target = SharpFont.LoadTarget.Mono;
 				float step = font['0'].Width + font['0'].RightSideBearing;
 				var quads = Draw(c => font.DrawString(c, "il0W", new Vector2(5, 0), Color.White), out Vector2 end);
 				Assert.Equal(new[] { 5, 5 + step, 5 + 2 * step, 5 + 3 * step }, quads.Select(q => q.vert_lt.Position.X));
