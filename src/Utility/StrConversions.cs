@@ -103,7 +103,7 @@ namespace JALVOTRO.Utility
             // fraction's string and padded to numbers_behind.
             number = (long)(number * 10000d + 0.5) / 10000d;
 
-            double behind = (long)((number - (long)number) * 10000d + 5d) / 10000d;
+            double behind = (long)((number - (long)number) * 10000d + 0.5d) / 10000d;
             if (behind == 0)
             {
                 // The integer part goes through a float, so very large values lose precision.
