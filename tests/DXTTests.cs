@@ -127,6 +127,20 @@ namespace JALVOTRO.Tests
 					if (i % 4 != 3)
 						Close(new Color(src[i].R, src[i].G, (byte)0, src[i].A), pixels[i], 16);
 
+				// Tall textures go up in strips of 4096 rows.
+				DXT1 tall1 = new DXT1(4, 8192);
+				DXT5 tall5 = new DXT5(4, 8192);
+				new Random(1).NextBytes(tall1.Data);
+				new Random(2).NextBytes(tall5.Data);
+				foreach (var (data, texture) in new[] { (tall1.Data, tall1.GetTexture(game.GraphicsDevice)), (tall5.Data, tall5.GetTexture(game.GraphicsDevice)) })
+				{
+					byte[] back = new byte[data.Length];
+					texture.GetData(back);
+					texture.Dispose();
+					Assert.Equal(data, back);
+				}
+				game.GraphicsDevice.Textures[0] = game.GraphicsDevice.Textures[1] = null;
+
 				DXT1 filled = new DXT1(8, 4);
 				filled.Fill(new Color(0, 255, 0));
 				Assert.All(filled.GetPixels(), c => Assert.Equal(new Color(0, 255, 0), c));
