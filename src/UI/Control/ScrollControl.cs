@@ -43,21 +43,21 @@ namespace JALVOTRO.UI.Control
 
         /// <summary>
         /// Builds the strip's Grid, or only resizes it when it already exists (AutoHide calls this
-        /// again). Because GetMax is added to the running total, each present part adds the larger
-        /// of the total and its own size on both axes, so 20x10 then 5x30 gives 40x40.
+        /// again). Its size is the largest part on each axis, so 20x10 and 5x30 give 20x30; the strip
+        /// is stretched along its axis anyway, so only the size across it counts.
         /// </summary>
         private void GetGrid()
         {
             Vector2 size = default;
 
             if (start != null)
-                size += GetMax(size, start.Size_local);
+                size = GetMax(size, start.Size_local);
 
             if (slider != null)
-                size += GetMax(size, slider.Size_local);
+                size = GetMax(size, slider.Size_local);
 
             if (end != null)
-                size += GetMax(size, end.Size_local);
+                size = GetMax(size, end.Size_local);
 
             if (Grid != null)
             {

@@ -1,0 +1,138 @@
+using System;
+using System.Linq;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
+using JALVOTRO.Drawing;
+using JALVOTRO.Drawing.Sprite;
+using JALVOTRO.UI;
+using JALVOTRO.UI.Control;
+using JALVOTRO.Utility;
+using STVisual.Utility;
+using Xunit;
+
+namespace JALVOTRO.Tests
+{
+	public class UILayoutTests
+	{
+		internal static ControlCollection Box(float x, float y, float width, float height) => new(new ContentRectangle(x, y, width, height));
+
+		static Vector4 Global(IControl control)
+		{
+			var r = control.GetRectangleGlobal().global;
+			return new Vector4(r.x, r.y, r.width, r.height);
+		}
+
+		/// <summary>
+		/// Runs one UI update with the mouse resting at a point, as the engine does each frame.
+		/// </summary>
+		internal static void Step(UIHandler ui, InputMouse mouse, int x = 0, int y = 0, bool left = false, int wheel = 0, float seconds = 0.1f)
+		{
+			mouse.Update(new Microsoft.Xna.Framework.Input.MouseState(x, y, wheel, left ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+			ui.Update(mouse, new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(seconds)));
+		}
+
+		[Fact]
+		public void GridStackScrollPanelLongTextAndZoomGiveGlobalRectangles()
+		{
+			TestGame.Run(game =>
+			{
+				UIHandler ui = new UIHandler(game.GraphicsDevice, game.keys);
+				ui.SizeChange(new Point(400, 300));
+				InputMouse mouse = new InputMouse();
+				var root = Box(10, 20, 300, 200);
+				root.Padding_local = new FloatSpace(5, 5, 5, 5);
+				ui.AddControl(root);
+
+				// Columns of 50 px, auto, weight 1 and weight 3; the one auto row takes the tallest child.
+				var grid = new Grid(new ContentRectangle(0, 0, 280, 0), 4, 1);
+				grid.SetColumn(0, SizeType.Pixels, 50);
+				grid.SetColumn(2, SizeType.Weight, 1);
+				grid.SetColumn(3, SizeType.Weight, 3);
+				root.Transfer(grid);
+				var cells = new[] { Box(0, 0, 30, 10), Box(0, 0, 40, 12), Box(0, 0, 20, 10), Box(0, 0, 20, 10) };
+				cells[3].horizontal_alignment = HorizontalAlignment.Right;
+				cells[3].Margin_local = new FloatSpace(0, 0, 5, 0);
+				for (int i = 0; i < 4; i++)
+					grid.Transfer(cells[i], i, 0);
+
+				var zoomed = Box(10, 50, 20, 10);
+				zoomed.Zoom_local = 2;
+				var inner = Box(0, 0, 5, 5);
+				inner.Margin_local = new FloatSpace(3, 3, 0, 0);
+				zoomed.Transfer(inner);
+				root.Transfer(zoomed);
+
+				var stack = new Stack(new ContentRectangle(200, 50, 60, 0));
+				root.Transfer(stack);
+				foreach (int h in new[] { 10, 20, 30 })
+					stack.Transfer(Box(0, 0, 60, h));
+
+				var panel = new ScrollPanel(new ContentRectangle(0, 100, 100, 80));
+				root.Transfer(panel);
+				var content = Box(0, 0, 90, 300);
+				panel.TransferContent(content);
+				var bar = Box(0, 0, 10, 20);
+				var strip = new ScrollControl(ScrollControl.Direction.Vertical, Box(0, 0, 10, 10), Box(0, 0, 10, 10), bar, 5);
+				panel.AddScrollControls(strip);
+				panel.Max_offset = new Vector2(0, 220);
+
+				var text_box = Box(150, 150, 70, 40);
+				text_box.Padding_local = new FloatSpace(5, 0, 5, 0);
+				var text = new LongText(BitmapFontTests.MakeFont(game.GraphicsDevice)) { horizontal_alignment = HorizontalAlignment.Stretch, Text = "abc abc abc" };
+				text_box.Transfer(text);
+				root.Transfer(text_box);
+
+				Step(ui, mouse);
+				Assert.Equal(new Vector4(15, 25, 280, 12), Global(grid));
+				Assert.Equal(new[] { 15f, 65, 105, 270 }, cells.Select(c => Global(c).X));
+				Assert.Equal(new Vector4(35, 125, 40, 20), Global(zoomed));
+				Assert.Equal(new Vector4(41, 131, 10, 10), Global(inner));
+				Assert.Equal(new Vector4(215, 75, 60, 60), Global(stack));
+				Assert.Equal(105, Global(stack[2]).Y);
+				Assert.Equal(new Vector4(15, 125, 90, 300), Global(content));
+				Assert.Equal(105, Global(bar).X);
+				Assert.Equal(new Vector4(170, 175, 60, 20), Global(text));
+
+				panel.Offset = new Vector2(0, -50);
+				text_box.Size_local = new Vector2(50, 40);
+				Step(ui, mouse);
+				Assert.Equal(75, Global(content).Y);
+				Assert.Equal(125 + 10 + 40 * 50 / 220f, Global(bar).Y, 3);
+				Assert.Equal(30, text.Size.Y);
+				panel.Offset = new Vector2(5, -500);
+				Assert.Equal(new Vector2(0, -220), panel.Offset);
+			});
+		}
+
+		[Fact]
+		public void SamplerSwitchChangesFilteringMidDraw()
+		{
+			TestGame.Run(game =>
+			{
+				GraphicsDevice device = game.GraphicsDevice;
+				Texture2D texture = new Texture2D(device, 2, 1);
+				texture.SetData(new[] { Color.Black, Color.White });
+				var sprite = new SimpleSprite(new TextureData(texture));
+				UIHandler ui = new UIHandler(device, game.keys) { use_scissors = true };
+				ui.SizeChange(new Point(64, 16));
+				ui.AddControl(new UI.Control.Image(new ContentRectangle(0, 0, 32, 16), sprite));
+				ui.AddControl(new ControlSamplerSwitch(SamplerState.PointClamp));
+				ui.AddControl(new UI.Control.Image(new ContentRectangle(32, 0, 32, 16), sprite));
+				using RenderTarget2D target = new RenderTarget2D(device, 64, 16);
+				device.SetRenderTarget(target);
+				device.Clear(Color.Red);
+				ui.Draw();
+				device.SetRenderTarget(null);
+				Color[] pixels = new Color[64 * 16];
+				target.GetData(pixels);
+				var row = pixels.Skip(64 * 8).Take(64).ToArray();
+				// Linear filtering blends the two texels, point filtering keeps them apart.
+				Assert.Contains(row.Take(32), c => c.R > 80 && c.R < 180);
+				Assert.All(row.Skip(32), c => Assert.True(c == Color.Black || c == Color.White, c.ToString()));
+				Assert.Equal(Color.Black, row[40]);
+				Assert.Equal(Color.White, row[56]);
+			});
+		}
+	}
+}
