@@ -61,6 +61,8 @@ namespace JALVOTRO.UI
 
         internal InputKey input_key;
 
+        internal IControl focused_before_update;
+
         internal bool Update_size { get; private set; }
 
         public IControl Focused { get; private set; }
@@ -106,6 +108,8 @@ namespace JALVOTRO.UI
             Mouse.UpdateState(mouse, Frame_time, this, update_mouse);
             // Controls update after the mouse state, so they see this frame's press and release;
             // popups and tags are then pruned of anything closed along the way.
+            // Only the control focused before the pass reacts to Tab, so one press moves focus once.
+            focused_before_update = Focused;
             controls.Update();
             UpdateNestedControls();
             UpdateTagged();

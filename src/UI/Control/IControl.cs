@@ -235,7 +235,7 @@ namespace JALVOTRO.UI.Control
 
             TryUpdateSize();
 
-            if (Ui != null && Ui.Focused == this)
+            if (Ui != null && Ui.Focused == this && Ui.focused_before_update == this)
             {
                 if (Ui.input_key.GetKey(Microsoft.Xna.Framework.Input.Keys.Tab, KeyState.Pressed))
                 {
