@@ -97,6 +97,8 @@ namespace JALVOTRO.Tests
 				ScrollPanel panel = new ScrollPanel(new ContentRectangle(300, 150, 100, 100)) { Max_offset = new Vector2(0, 300) };
 				panel.TransferContent(new UI.Control.Image(new ContentRectangle(0, 0, 100, 400), null));
 				panel.OnMouseWheel += () => panel.Offset += new Vector2(0, panel.Ui.Mouse.Scroll_value / 6f);
+				Button bar = new Button(new ContentRectangle(0, 0, 10, 20), null);
+				panel.AddScrollControls(new ScrollControl(ScrollControl.Direction.Vertical, Box(0, 0, 10, 10), Box(0, 0, 10, 10), bar, 5));
 				ui.AddControl(panel);
 				Step(ui, mouse, 350, 200);
 				Step(ui, mouse, 350, 200, wheel: -240);
@@ -104,6 +106,13 @@ namespace JALVOTRO.Tests
 				Assert.Equal(new Vector2(0, -40), panel.Offset);
 				Step(ui, mouse, 350, 200, wheel: -240 * 20);
 				Assert.Equal(new Vector2(0, -300), panel.Offset);
+				// Dragging the bar 30 px up over a 60 px free track scrolls back half of 300.
+				Step(ui, mouse, 395, 230);
+				Step(ui, mouse, 395, 230, true);
+				Step(ui, mouse, 395, 200, true);
+				Assert.Equal(new Vector2(0, -150), panel.Offset);
+				Assert.Equal(190, bar.GetRectangleGlobal().global.y);
+				Step(ui, mouse, 395, 200);
 			});
 		}
 

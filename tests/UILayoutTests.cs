@@ -102,6 +102,16 @@ namespace JALVOTRO.Tests
 				Assert.Equal(30, text.Size.Y);
 				panel.Offset = new Vector2(5, -500);
 				Assert.Equal(new Vector2(0, -220), panel.Offset);
+
+				// A grid child moving itself to the top while the grid updates skips no sibling.
+				int[] updates = new int[3];
+				for (int i = 0; i < 3; i++)
+				{
+					int k = i;
+					cells[k].OnUpdate += () => { if (updates[k]++ == 0 && k == 0) grid.MoveToTop(cells[0]); };
+				}
+				Step(ui, mouse);
+				Assert.Equal(new[] { 2, 1, 1 }, updates);
 			});
 		}
 

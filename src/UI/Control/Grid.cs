@@ -273,10 +273,10 @@ namespace JALVOTRO.UI.Control
             for (int a = id; a < Items_count - 1; a++)
                 items[a] = items[a + 1];
             items[Items_count - 1] = t;
-            // Shifts the cursor when the moved item was at or before it; items after id move down
-            // one slot.
+            // Shifts the cursor back when it was at or after the moved item; items after id move
+            // down one slot.
             if (c >= id)
-                c++;
+                c--;
         }
         public virtual void MoveToBottom(IControl item)
         {
