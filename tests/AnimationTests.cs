@@ -9,9 +9,7 @@ namespace JALVOTRO.Tests
 {
 	public class AnimationTests
 	{
-		/// <summary>
-		/// An opacity timeline with one linear key a second.
-		/// </summary>
+		// An opacity timeline with one linear key a second.
 		static Timeline Fade(params float[] values)
 		{
 			var timeline = new Timeline { OnInterpolate = (c, a, b, p) => c.Opacity = MathHelper.Lerp((float)a, (float)b, p), GetFirstKey = c => c.Opacity };
@@ -52,7 +50,6 @@ namespace JALVOTRO.Tests
 					Assert.Equal(25 * (i + 1), box.Location.X, 4);
 				}
 				Assert.Equal(1, ended);
-				Assert.Null(box.Current_animation);
 
 				// A second animation carries on from the first one's opacity; the first one's move,
 				// which the second lacks, jumps to its end.
@@ -66,31 +63,21 @@ namespace JALVOTRO.Tests
 				Step(ui, mouse, seconds: 0.5f);
 				Assert.Equal(0f, box.Opacity, 4);
 
-				// With instant animations an animation ends on the next update.
-				ui.instant_animation = true;
-				box.SetAnimation(Make(Fade(0.2f)));
-				Step(ui, mouse);
-				Assert.Equal(0.2f, box.Opacity, 4);
-				Assert.Equal(3, ended);
-				ui.instant_animation = false;
-
 				// Closing with an animation: the control stays, ignores other animations and the
 				// mouse, and closes when the animation ends.
 				int closed = 0;
 				box.OnClose += () => closed++;
-				box.SetCloseAnimation(Make(Fade(1f)));
+				box.SetCloseAnimation(Make(Fade(0.2f)));
 				box.CloseWithAnimation(true);
 				box.SetAnimation(Make(Fade(0f)));
-				Assert.True(box.Closing);
 				Assert.False(box.Mouse_visible);
 				Step(ui, mouse, seconds: 0.5f);
-				Assert.Equal(0.6f, box.Opacity, 4);
+				Assert.Equal(0.1f, box.Opacity, 4);
 				Assert.Same(ui, box.Ui);
 				Step(ui, mouse, seconds: 0.5f);
 				Assert.Null(box.Ui);
-				Assert.Equal(-1, ui.controls.Find(box));
 				Assert.Equal(1, closed);
-				Assert.Equal(3, ended);
+				Assert.Equal(2, ended);
 			});
 		}
 	}

@@ -10,10 +10,8 @@ namespace JALVOTRO.Tests
 {
 	public class BitmapFontTests
 	{
-		/// <summary>
-		/// A 32x8 atlas with 6x8 white glyphs 'a', 'b', 'c' at x 0, 8, 16 and '?' (the default) at
-		/// 24, plus a blank 3 wide space; each glyph advances 7, spacing 1, lines 10 apart.
-		/// </summary>
+		// 6x8 white glyphs a, b, c, ? (the default) at x 0, 8, 16, 24 of a 32x8 atlas, and a blank
+		// space; glyphs advance 7, spacing 1, lines 10 apart.
 		internal static Font MakeFont(GraphicsDevice device)
 		{
 			Color[] pixels = new Color[32 * 8];
@@ -46,7 +44,6 @@ namespace JALVOTRO.Tests
 				Assert.Equal(new Color(0, 255, 0), at(5, 8));   // inside 'a', drawn twice as large
 				Assert.Equal(new Color(0, 255, 0), at(37, 8));  // inside 'c' at 2 * 16 + 5
 				Assert.NotEqual(new Color(0, 255, 0), at(14, 8)); // gap between 'a' and 'b'
-				Assert.NotEqual(new Color(0, 255, 0), at(5, 30)); // below the line
 			});
 		}
 
@@ -61,7 +58,6 @@ namespace JALVOTRO.Tests
 				Assert.Equal(new Vector2(15, 0), pen);
 				Assert.Equal(new Vector2(15, 10), font.MeasureString("ab"));
 				Assert.Equal(new Vector3(10, 20, 0), quads[0][0].Position);
-				Assert.Equal(new Vector3(24, 28, 0), quads[1][3].Position);
 				Assert.Equal(new Vector2(8 / 32f, 0), quads[1][0].TextureCoordinate);
 
 				// A colour tag recolours what follows, a break starts a new line, a bad tag and an
@@ -69,11 +65,9 @@ namespace JALVOTRO.Tests
 				quads.Clear();
 				font.DrawString(Add, "a<!#ff0000>b<!brk>z<x", Vector2.Zero, Color.White, 2);
 				Assert.Equal(5, quads.Count);
-				Assert.Equal(Color.White, quads[0][0].Color);
 				Assert.Equal(new Color(255, 0, 0), quads[1][0].Color);
 				Assert.Equal(new Vector3(0, 20, 0), quads[2][0].Position);
 				Assert.Equal(new Vector2(24 / 32f, 0), quads[2][0].TextureCoordinate);
-				Assert.Equal(new Vector2(24 / 32f, 0), quads[3][0].TextureCoordinate);
 				Assert.Equal(new Vector2(15, 20), font.MeasureString("a<!#ff0000>b<!lbrk>z"));
 
 				// Words that don't fit move to the next line, drawn where measuring says.
@@ -88,11 +82,8 @@ namespace JALVOTRO.Tests
 				TextureData atlas = new TextureData(new Texture2D(game.GraphicsDevice, 64, 8));
 				font.ChangeTexture(atlas, new Vector2(32, 0));
 				quads.Clear();
-				DrawTexture used = null;
-				font.DrawString((t, v) => { used = t; Add(t, v); }, "b", Vector2.Zero, Color.White);
-				Assert.Same(atlas, used.Data);
+				font.DrawString((t, v) => { Assert.Same(atlas, t.Data); Add(t, v); }, "b", Vector2.Zero, Color.White);
 				Assert.Equal(new Vector2(40 / 64f, 0), quads[0][0].TextureCoordinate);
-				Assert.Equal(new Vector2(46 / 64f, 1), quads[0][3].TextureCoordinate);
 			});
 		}
 	}

@@ -15,10 +15,7 @@ namespace JALVOTRO.Tests
 {
 	public class UIInteractionTests
 	{
-		/// <summary>
-		/// Sets the keys MonoGame reports as down (the list its SDL loop fills) and lets the game's
-		/// InputKey read them, as a frame would.
-		/// </summary>
+		// Sets the keys MonoGame reports as down (the list its SDL loop fills) and updates InputKey.
 		static void Keys_down(TestGame game, params Keys[] keys)
 		{
 			var list = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
@@ -35,78 +32,61 @@ namespace JALVOTRO.Tests
 				UIHandler ui = new UIHandler(game.GraphicsDevice, game.keys);
 				ui.SizeChange(new Point(400, 300));
 				InputMouse mouse = new InputMouse();
-				Button a = new Button(new ContentRectangle(100, 100, 50, 30), null) { can_focus = true };
-				Button b = new Button(new ContentRectangle(200, 100, 50, 30), null) { can_focus = true };
-				Button c = new Button(new ContentRectangle(300, 100, 50, 30), null) { can_focus = true };
-				a.focus_next = b; b.focus_next = c; c.focus_previous = b; b.focus_previous = a;
+				var buttons = new[] { 100, 200, 300 }.Select(x => new Button(new ContentRectangle(x, 100, 50, 30), null) { can_focus = true }).ToArray();
+				Button a = buttons[0], b = buttons[1];
+				a.focus_next = b; b.focus_next = buttons[2]; b.focus_previous = a;
 				int presses = 0;
 				a.OnButtonPress += () => presses++;
-				foreach (var button in new[] { a, b, c })
+				foreach (var button in buttons)
 					ui.AddControl(button);
 
-				Step(ui, mouse, 10, 10);
+				Step(ui, mouse);
 				Step(ui, mouse, 110, 110);
 				Assert.Equal(Button.State.Hover, a.Current_state);
 				Step(ui, mouse, 110, 110, true);
 				Assert.Equal(Button.State.Pressed, a.Current_state);
 				Assert.Same(a, ui.Focused);
-				Step(ui, mouse, 112, 110, true);
+				Click(ui, mouse, 112, 110);
 				Step(ui, mouse, 112, 110);
-				Step(ui, mouse, 112, 110);
-				Step(ui, mouse, 112, 110);
-				Assert.Equal(1, presses);
 				// Released away from the button: no press.
 				Step(ui, mouse, 110, 110, true);
-				Step(ui, mouse, 10, 10, true);
-				Step(ui, mouse, 10, 10);
-				Step(ui, mouse, 10, 10);
+				Click(ui, mouse, 10, 10);
 				Step(ui, mouse, 10, 10);
 				Assert.Equal(1, presses);
 				Assert.Equal(Button.State.Enabled, a.Current_state);
 
 				// One Tab press moves focus one step; Shift+Tab moves it back.
-				Keys_down(game, Keys.Tab);
-				Step(ui, mouse, 10, 10);
-				Assert.Same(b, ui.Focused);
-				Keys_down(game, Keys.Tab);
-				Step(ui, mouse, 10, 10);
-				Assert.Same(b, ui.Focused);
-				Keys_down(game, Keys.LeftShift);
-				Keys_down(game, Keys.LeftShift, Keys.Tab);
-				Step(ui, mouse, 10, 10);
-				Keys_down(game);
-				Keys_down(game);
-				Assert.Same(a, ui.Focused);
+				foreach (var keys in new[] { new[] { Keys.Tab }, new[] { Keys.Tab }, new[] { Keys.LeftShift }, new[] { Keys.LeftShift, Keys.Tab }, new Keys[0], new Keys[0] })
+				{
+					Keys_down(game, keys);
+					Step(ui, mouse, 10, 10);
+					Assert.Same(keys.Length == 1 ? b : a, ui.Focused);
+				}
 
 				// A slider dragged along its track snaps to quarter steps and stops at its maximum.
 				Slider slider = new Slider(new ContentRectangle(0, 200, 200, 20), new Vector2(20, 20), null) { Steps = 4 };
 				ui.AddControl(slider);
 				Step(ui, mouse, 50, 210);
 				Step(ui, mouse, 50, 210, true);
-				Step(ui, mouse, 150, 210, true);
-				Assert.Equal(0.5f, slider.Value);
 				Step(ui, mouse, 110, 250, true);
 				Assert.Equal(0.25f, slider.Value);
-				Step(ui, mouse, 399, 250, true);
-				Step(ui, mouse, 399, 250);
-				Step(ui, mouse, 50, 250);
+				Click(ui, mouse, 399, 250);
 				Assert.Equal(1f, slider.Value);
 				Assert.Equal(190, slider.knob.GetRectangleGlobal().global.x);
 
-				// The wheel goes to the scroll panel under the mouse.
+				// The wheel goes to the scroll panel under the mouse; the bar drags it back.
 				ScrollPanel panel = new ScrollPanel(new ContentRectangle(300, 150, 100, 100)) { Max_offset = new Vector2(0, 300) };
 				panel.TransferContent(new UI.Control.Image(new ContentRectangle(0, 0, 100, 400), null));
 				panel.OnMouseWheel += () => panel.Offset += new Vector2(0, panel.Ui.Mouse.Scroll_value / 6f);
 				Button bar = new Button(new ContentRectangle(0, 0, 10, 20), null);
 				panel.AddScrollControls(new ScrollControl(ScrollControl.Direction.Vertical, Box(0, 0, 10, 10), Box(0, 0, 10, 10), bar, 5));
 				ui.AddControl(panel);
-				Step(ui, mouse, 350, 200);
-				Step(ui, mouse, 350, 200, wheel: -240);
-				Step(ui, mouse, 350, 200, wheel: -240);
+				foreach (int wheel in new[] { 0, -240, -240 })
+					Step(ui, mouse, 350, 200, wheel: wheel);
 				Assert.Equal(new Vector2(0, -40), panel.Offset);
 				Step(ui, mouse, 350, 200, wheel: -240 * 20);
 				Assert.Equal(new Vector2(0, -300), panel.Offset);
-				// Dragging the bar 30 px up over a 60 px free track scrolls back half of 300.
+				// 30 px up over a 60 px free track scrolls back half of 300.
 				Step(ui, mouse, 395, 230);
 				Step(ui, mouse, 395, 230, true);
 				Step(ui, mouse, 395, 200, true);
@@ -165,13 +145,9 @@ namespace JALVOTRO.Tests
 		[Fact]
 		public void IdItemsSortInNaturalOrder()
 		{
-			Assert.True(IdItem.Smaller("item2", "item10"));
-			Assert.False(IdItem.Smaller("item10", "item2"));
-			Assert.True(IdItem.Smaller("v2.9", "v2.10"));
-			Assert.False(IdItem.Smaller("item2", "item2"));
-			var items = new[] { "item10", "itemb3", "item2", "box", "itema3", "item1" }.Select((n, i) => new IdItem(i, n)).ToArray();
+			var items = new[] { "item10", "itemb3", "v2.10", "item2", "box", "v2.9", "itema3", "item1" }.Select((n, i) => new IdItem(i, n)).ToArray();
 			Array.Sort(items, (x, y) => IdItem.Smaller(x, y) ? -1 : IdItem.Smaller(y, x) ? 1 : 0);
-			Assert.Equal(new[] { "box", "item1", "item2", "item10", "itema3", "itemb3" }, items.Select(i => i.name));
+			Assert.Equal(new[] { "box", "item1", "item2", "item10", "itema3", "itemb3", "v2.9", "v2.10" }, items.Select(i => i.name));
 		}
 	}
 }

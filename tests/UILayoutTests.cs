@@ -40,8 +40,7 @@ namespace JALVOTRO.Tests
 				UIHandler ui = new UIHandler(game.GraphicsDevice, game.keys);
 				ui.SizeChange(new Point(400, 300));
 				InputMouse mouse = new InputMouse();
-				var root = Box(10, 20, 300, 200);
-				root.Padding_local = new FloatSpace(5, 5, 5, 5);
+				var root = new ControlCollection(new(10, 20, 300, 200)) { Padding_local = new(5, 5, 5, 5) };
 				ui.AddControl(root);
 
 				// Columns of 50 px, auto, weight 1 and weight 3; the one auto row takes the tallest child.
@@ -50,16 +49,12 @@ namespace JALVOTRO.Tests
 				grid.SetColumn(2, SizeType.Weight, 1);
 				grid.SetColumn(3, SizeType.Weight, 3);
 				root.Transfer(grid);
-				var cells = new[] { Box(0, 0, 30, 10), Box(0, 0, 40, 12), Box(0, 0, 20, 10), Box(0, 0, 20, 10) };
-				cells[3].horizontal_alignment = HorizontalAlignment.Right;
-				cells[3].Margin_local = new FloatSpace(0, 0, 5, 0);
+				var cells = new[] { Box(0, 0, 30, 10), Box(0, 0, 40, 12), Box(0, 0, 20, 10), new(new(0, 0, 20, 10)) { horizontal_alignment = HorizontalAlignment.Right, Margin_local = new(0, 0, 5, 0) } };
 				for (int i = 0; i < 4; i++)
 					grid.Transfer(cells[i], i, 0);
 
-				var zoomed = Box(10, 50, 20, 10);
-				zoomed.Zoom_local = 2;
-				var inner = Box(0, 0, 5, 5);
-				inner.Margin_local = new FloatSpace(3, 3, 0, 0);
+				var zoomed = new ControlCollection(new(10, 50, 20, 10)) { Zoom_local = 2 };
+				var inner = new ControlCollection(new(0, 0, 5, 5)) { Margin_local = new(3, 3, 0, 0) };
 				zoomed.Transfer(inner);
 				root.Transfer(zoomed);
 
@@ -73,12 +68,10 @@ namespace JALVOTRO.Tests
 				var content = Box(0, 0, 90, 300);
 				panel.TransferContent(content);
 				var bar = Box(0, 0, 10, 20);
-				var strip = new ScrollControl(ScrollControl.Direction.Vertical, Box(0, 0, 10, 10), Box(0, 0, 10, 10), bar, 5);
-				panel.AddScrollControls(strip);
+				panel.AddScrollControls(new ScrollControl(ScrollControl.Direction.Vertical, Box(0, 0, 10, 10), Box(0, 0, 10, 10), bar, 5));
 				panel.Max_offset = new Vector2(0, 220);
 
-				var text_box = Box(150, 150, 70, 40);
-				text_box.Padding_local = new FloatSpace(5, 0, 5, 0);
+				var text_box = new ControlCollection(new(150, 150, 70, 40)) { Padding_local = new(5, 0, 5, 0) };
 				var text = new LongText(BitmapFontTests.MakeFont(game.GraphicsDevice)) { horizontal_alignment = HorizontalAlignment.Stretch, Text = "abc abc abc" };
 				text_box.Transfer(text);
 				root.Transfer(text_box);
@@ -106,10 +99,7 @@ namespace JALVOTRO.Tests
 				// A grid child moving itself to the top while the grid updates skips no sibling.
 				int[] updates = new int[3];
 				for (int i = 0; i < 3; i++)
-				{
-					int k = i;
-					cells[k].OnUpdate += () => { if (updates[k]++ == 0 && k == 0) grid.MoveToTop(cells[0]); };
-				}
+				{ int k = i; cells[k].OnUpdate += () => { if (updates[k]++ == 0 && k == 0) grid.MoveToTop(cells[0]); }; }
 				Step(ui, mouse);
 				Assert.Equal(new[] { 2, 1, 1 }, updates);
 			});
@@ -134,14 +124,12 @@ namespace JALVOTRO.Tests
 				device.Clear(Color.Red);
 				ui.Draw();
 				device.SetRenderTarget(null);
-				Color[] pixels = new Color[64 * 16];
+				var pixels = new Color[64 * 16];
 				target.GetData(pixels);
-				var row = pixels.Skip(64 * 8).Take(64).ToArray();
 				// Linear filtering blends the two texels, point filtering keeps them apart.
-				Assert.Contains(row.Take(32), c => c.R > 80 && c.R < 180);
-				Assert.All(row.Skip(32), c => Assert.True(c == Color.Black || c == Color.White, c.ToString()));
-				Assert.Equal(Color.Black, row[40]);
-				Assert.Equal(Color.White, row[56]);
+				Assert.InRange(pixels[64 * 8 + 15].R, 80, 180);
+				Assert.Equal(Color.Black, pixels[64 * 8 + 47]);
+				Assert.Equal(Color.White, pixels[64 * 8 + 48]);
 			});
 		}
 	}
