@@ -72,6 +72,7 @@ namespace JALVOTRO.Utility
         /// </summary>
         public void SetFullScreen(Point resolution, bool borderless)
         {
+            in_progress = true;
             (Control.FromHandle(window.Handle) as Form).WindowState = FormWindowState.Normal;
             Microsoft.Xna.Framework.Input.Mouse.WindowHandle = window.Handle;
             window.AllowUserResizing = false;
@@ -112,6 +113,7 @@ namespace JALVOTRO.Utility
             graphics.ApplyChanges();
             SizeChange(false);
             OnFullScreenChange?.Invoke();
+            in_progress = false;
         }
         private System.Drawing.Rectangle GetDisplaySize()
         {
@@ -119,6 +121,7 @@ namespace JALVOTRO.Utility
         }
         public void SetWindowed()
         {
+            in_progress = true;
             Form form = Control.FromHandle(window.Handle) as Form;
             form.WindowState = FormWindowState.Normal;
             Microsoft.Xna.Framework.Input.Mouse.WindowHandle = window.Handle;
@@ -147,6 +150,7 @@ namespace JALVOTRO.Utility
             SizeChange(false);
             form.Activate();
             OnFullScreenChange?.Invoke();
+            in_progress = false;
         }
         /// <summary>
         /// The bounds are always recorded. The back buffer is resized only when the size changed,
