@@ -3,6 +3,10 @@ using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Input.Touch;
+using JALVOTRO.UI;
+using KeyState = JALVOTRO.Utility.KeyState;
+using MouseState = Microsoft.Xna.Framework.Input.MouseState;
 using JALVOTRO.Utility;
 using Xunit;
 
@@ -68,5 +72,210 @@ namespace JALVOTRO.Tests
 
 	public class InputTests
 	{
+		const string lib = "libSDL2-2.0.so.0";
+		[DllImport(lib)] static extern int SDL_JoystickAttachVirtual(int type, int naxes, int nbuttons, int nhats);
+		[DllImport(lib)] static extern int SDL_JoystickDetachVirtual(int index);
+		[DllImport(lib)] static extern int SDL_JoystickGetDeviceInstanceID(int index);
+		[DllImport(lib)] static extern IntPtr SDL_JoystickFromInstanceID(int id);
+		[DllImport(lib)] static extern int SDL_JoystickSetVirtualButton(IntPtr joystick, int button, byte value);
+		[DllImport(lib)] static extern int SDL_JoystickSetVirtualAxis(IntPtr joystick, int axis, short value);
+
+		static readonly System.Reflection.MethodInfo add_touch = typeof(TouchPanel).GetMethod("AddEvent", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static, new[] { typeof(int), typeof(TouchLocationState), typeof(Vector2) });
+
+		/// <summary>
+		/// A touch as MonoGame's touch platforms report it (DesktopGL reads none from SDL).
+		/// </summary>
+		static void Touch(int id, TouchLocationState state, float x, float y) => add_touch.Invoke(null, new object[] { id, state, new Vector2(x, y) });
+
+		[Fact]
+		public void TypedCharactersReachKeyTypingAndAge()
+		{
+			TestGame.Run(game =>
+			{
+				SdlEvents.Frame(game);
+				SdlEvents.Text(game, "h");
+				SdlEvents.Frame(game);
+				Assert.True(game.keys.GetTypeKey('h', KeyState.Pressed));
+				Assert.Equal('h', game.keys.GetTypeKey(KeyState.Pressed).Char);
+				// Typed again before the next frame (key repeat): the entry is held, not doubled.
+				SdlEvents.Text(game, "h");
+				SdlEvents.Frame(game);
+				Assert.True(game.keys.GetTypeKey('h', KeyState.Holding));
+				Assert.Equal(1, game.keys.GetTypeKey(KeyState.Holding).Frames);
+				SdlEvents.Frame(game);
+				Assert.True(game.keys.GetTypeKey('h', KeyState.Released));
+				SdlEvents.Frame(game);
+				Assert.Null(game.keys.GetTypeKey(KeyState.Released, 0));
+			});
+		}
+
+		[Fact]
+		public void KeyBindingsKeepModifiersApartRebindAndRepeat()
+		{
+			TestGame.Run(game =>
+			{
+				InputKey keys = new InputKey(new[]
+				{
+					new KeyData { key = Keys.S, id = 0 },
+					new KeyData { key = Keys.S, id = 1, ctrl = true },
+				});
+				void Step(int sym = 0, bool down = true)
+				{
+					if (sym != 0)
+						SdlEvents.Key(game, sym, down);
+					SdlEvents.Pump(game);
+					keys.Update(true, 1);
+				}
+				Step();
+				Step('s');
+				Assert.True(keys.GetKey(0, KeyState.Pressed) && keys.GetKey(1, KeyState.Up));
+				Assert.True(keys.GetRepeatKey(0, 3));
+				Step();
+				Step();
+				Assert.True(keys.GetKey(0, KeyState.Holding) && !keys.GetRepeatKey(0, 3));
+				Step();
+				Assert.True(keys.GetRepeatKey(0, 3));
+				Step('s', false);
+				Assert.True(keys.GetKey(0, KeyState.Released));
+
+				Step(SdlEvents.lctrl);
+				Step('s');
+				Assert.True(keys.GetKey(1, KeyState.Pressed) && keys.GetKey(0, KeyState.Up));
+				Assert.Equal("Ctrl + S", keys.GetKey(1));
+				// Letting Ctrl go first must not start plain S while S is still down.
+				Step(SdlEvents.lctrl, false);
+				Assert.True(keys.GetKey(1, KeyState.Released) && keys.GetKey(0, KeyState.Up));
+				Step();
+				Assert.True(keys.GetKey(0, KeyState.Up));
+				Step('s', false);
+
+				keys.SetKeyData(new KeyData { key = Keys.D, id = 0 });
+				keys.SetKeyData(new KeyData { key = Keys.E, id = 0 }, 1);
+				Assert.Equal(3, keys.Key_data.Length);
+				Step('s');
+				Assert.True(keys.GetKey(0, KeyState.Up));
+				Step('s', false);
+				Step('e');
+				Assert.True(keys.GetKey(0, KeyState.Pressed));
+				keys.Update(false, 1);
+				Assert.True(keys.GetKey(0, KeyState.Up));
+				Step('e', false);
+				Step('d');
+				Assert.True(keys.GetKey(0, KeyState.Pressed));
+				Step('d', false);
+			});
+		}
+
+		[Fact]
+		public void GamePadButtonsAndSticksCycle()
+		{
+			TestGame.Run(game =>
+			{
+				int index = SDL_JoystickAttachVirtual(1, 6, 15, 0);
+				try
+				{
+					SdlEvents.Frame(game);
+					IntPtr joystick = SDL_JoystickFromInstanceID(SDL_JoystickGetDeviceInstanceID(index));
+					InputGamePad pad = game.keys.Game_pad;
+					SDL_JoystickSetVirtualButton(joystick, 0, 1);
+					SDL_JoystickSetVirtualAxis(joystick, 0, short.MaxValue);
+					SdlEvents.Frame(game);
+					Assert.Equal(KeyState.Pressed, pad.GetButtonState(Buttons.A));
+					Assert.True(pad.GetButton(Buttons.A, KeyState.Holding));
+					Assert.Equal(1, pad.thumb_stick_left.Delta.X, 0.01f);
+					SdlEvents.Frame(game);
+					Assert.Equal(KeyState.Holding, pad.GetButtonState(Buttons.A));
+					Assert.Equal(0, pad.thumb_stick_left.Delta.X, 0.01f);
+					SDL_JoystickSetVirtualButton(joystick, 0, 0);
+					SdlEvents.Frame(game);
+					Assert.Equal(KeyState.Released, pad.GetButtonState(Buttons.A));
+					SdlEvents.Frame(game);
+					Assert.Equal(KeyState.Up, pad.GetButtonState(Buttons.A));
+					Assert.Equal(KeyState.Up, pad.GetButtonState(Buttons.B));
+				}
+				finally
+				{
+					SDL_JoystickDetachVirtual(index);
+					SdlEvents.Frame(game);
+				}
+			});
+		}
+
+		[Fact]
+		public void MouseFollowsPointerAndRightCancelsLeft()
+		{
+			TestGame.Run(game =>
+			{
+				SdlEvents.SDL_WarpMouseInWindow(game.Window.Handle, 100, 50);
+				SdlEvents.Wheel(game, 1);
+				SdlEvents.Frame(game);
+				Assert.Equal(new Vector2(100, 50), game.engine.Mouse.mouse_screen);
+				Assert.Equal(120, game.engine.Mouse.scroll_wheel);
+				SdlEvents.Frame(game);
+				Assert.Equal((0, 1), (game.engine.Mouse.scroll_wheel, game.engine.Mouse.idle_frames));
+
+				InputMouse mouse = new InputMouse();
+				Rectangle bounds = new Rectangle(0, 0, 960, 768);
+				void Step(int x, bool left, bool right = false) => mouse.Update(new MouseState(x, 50, 0, left ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, right ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, ButtonState.Released), bounds, true);
+				Step(100, true);
+				Step(120, true);
+				Assert.Equal((KeyState.Holding, new Vector2(100, 50)), (mouse.left, mouse.mouse_screen_left));
+				Step(120, true, true);
+				Step(120, true, true);
+				Assert.Equal((KeyState.Holding, KeyState.Holding), (mouse.left, mouse.right));
+				Step(120, true, true);
+				Assert.True(mouse.left == KeyState.Up && mouse.left_cancel_this_frame);
+				Step(120, true);
+				Assert.True(mouse.left == KeyState.Up && !mouse.left_cancel_this_frame);
+				Step(120, false);
+				Step(120, true);
+				Assert.Equal(KeyState.Pressed, mouse.left);
+				// Leaving the window drops the buttons straight to Up.
+				Step(2000, true);
+				Assert.Equal(KeyState.Up, mouse.left);
+			});
+		}
+
+		[Fact]
+		public void TouchPinchAndBridgeCycle()
+		{
+			TestGame.Run(game =>
+			{
+				InputTouch touch = new InputTouch();
+				InputBridge bridge = new InputBridge();
+				bridge.Attach(touch);
+				Assert.Throws<InvalidOperationException>(() => bridge.Attach(touch));
+				Rectangle bounds = new Rectangle(0, 0, 960, 768);
+				try
+				{
+					Touch(1, TouchLocationState.Pressed, 200, 20);
+					bridge.Update(bounds, true, 1);
+					Assert.Equal((KeyState.Pressed, MouseButton.Left, new Vector2(200, 20)), (bridge.State, bridge.Button, bridge.Position));
+					Touch(2, TouchLocationState.Pressed, 220, 20);
+					bridge.Update(bounds, true, 1);
+					Assert.Equal((2, 20f, 0f, new Vector2(210, 20)), (touch.Touches, touch.Distance, touch.Distance_delta.Value, touch.Position));
+					Assert.Equal(KeyState.Holding, bridge.State);
+					Touch(2, TouchLocationState.Moved, 240, 20);
+					bridge.Update(bounds, true, 1);
+					Assert.Equal((40f, 20f), (bridge.Touch_distance, bridge.Touch_distance_delta));
+					Touch(1, TouchLocationState.Released, 200, 20);
+					Touch(2, TouchLocationState.Released, 240, 20);
+					bridge.Update(bounds, true, 1);
+					bridge.Update(bounds, true, 1);
+					Assert.Equal((KeyState.Released, 4f), (bridge.State, bridge.Pressed_time));
+					bridge.Update(bounds, true, 1);
+					Assert.Equal((KeyState.Up, 1f), (bridge.State, bridge.Idle_time));
+					// A second tap soon after, near the first, counts as the right button.
+					Touch(3, TouchLocationState.Pressed, 230, 30);
+					bridge.Update(bounds, true, 1);
+					Assert.Equal((KeyState.Pressed, MouseButton.Right), (bridge.State, bridge.Button));
+				}
+				finally
+				{
+					Touch(3, TouchLocationState.Released, 230, 30);
+					touch.Update(bounds, true);
+				}
+			});
+		}
 	}
 }
