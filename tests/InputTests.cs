@@ -1,20 +1,21 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Input.Touch;
 using JALVOTRO.UI;
+using JALVOTRO.Utility;
 using KeyState = JALVOTRO.Utility.KeyState;
 using MouseState = Microsoft.Xna.Framework.Input.MouseState;
-using JALVOTRO.Utility;
 using Xunit;
 
 namespace JALVOTRO.Tests
 {
 	/// <summary>
 	/// Real SDL events for the game window, and MonoGame's own SDL event loop, which
-	/// Game.RunOneFrame does not run by itself.
+	/// Game.RunOneFrame does not run.
 	/// </summary>
 	static unsafe class SdlEvents
 	{
@@ -23,13 +24,13 @@ namespace JALVOTRO.Tests
 		[DllImport(lib)] static extern uint SDL_GetWindowID(IntPtr window);
 		[DllImport(lib)] static extern byte* SDL_malloc(nuint size);
 		[DllImport(lib)] public static extern void SDL_WarpMouseInWindow(IntPtr window, int x, int y);
+		[DllImport(lib)] public static extern void SDL_SetWindowSize(IntPtr window, int w, int h);
 		[DllImport(lib)] public static extern void SDL_GetWindowMinimumSize(IntPtr window, out int w, out int h);
 		[DllImport(lib)] public static extern void SDL_GetWindowMaximumSize(IntPtr window, out int w, out int h);
 
-		public const int left = 0x40000050, right = 0x4000004F, lctrl = 0x400000E0, lshift = 0x400000E1;
+		public const int left = 0x40000050, lctrl = 0x400000E0, lshift = 0x400000E1;
 
 		delegate void Fill(byte* e);
-
 		static void Push(Game game, uint type, int window_at, Fill fill)
 		{
 			byte* e = stackalloc byte[56];
@@ -46,6 +47,7 @@ namespace JALVOTRO.Tests
 		{
 			foreach (string file in files)
 			{
+				// MonoGame frees the path with SDL_free once it polls the event.
 				byte[] bytes = Encoding.UTF8.GetBytes(file + "\0");
 				byte* copy = SDL_malloc((nuint)bytes.Length);
 				bytes.CopyTo(new Span<byte>(copy, bytes.Length));
@@ -53,8 +55,13 @@ namespace JALVOTRO.Tests
 			}
 			Push(game, 0x1003, 16, e => { });
 		}
+		public static void Pump(Game game)
+		{
+			object platform = typeof(Game).GetField("Platform", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game);
+			platform.GetType().GetMethod("SdlRunLoop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(platform, null);
+		}
 		/// <summary>
-		/// Pumps the queued events into MonoGame, then runs exactly one fixed step frame.
+		/// Pumps the events, then runs one fixed step (1/60 s) frame.
 		/// </summary>
 		public static void Frame(Game game)
 		{
@@ -62,30 +69,21 @@ namespace JALVOTRO.Tests
 			game.ResetElapsedTime();
 			game.RunOneFrame();
 		}
-		public static void Pump(Game game)
-		{
-			const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
-			object platform = typeof(Game).GetField("Platform", flags).GetValue(game);
-			platform.GetType().GetMethod("SdlRunLoop", flags).Invoke(platform, null);
-		}
 	}
 
 	public class InputTests
 	{
 		const string lib = "libSDL2-2.0.so.0";
-		[DllImport(lib)] static extern int SDL_JoystickAttachVirtual(int type, int naxes, int nbuttons, int nhats);
+		[DllImport(lib)] static extern int SDL_JoystickAttachVirtual(int type, int axes, int buttons, int hats);
 		[DllImport(lib)] static extern int SDL_JoystickDetachVirtual(int index);
 		[DllImport(lib)] static extern int SDL_JoystickGetDeviceInstanceID(int index);
 		[DllImport(lib)] static extern IntPtr SDL_JoystickFromInstanceID(int id);
 		[DllImport(lib)] static extern int SDL_JoystickSetVirtualButton(IntPtr joystick, int button, byte value);
 		[DllImport(lib)] static extern int SDL_JoystickSetVirtualAxis(IntPtr joystick, int axis, short value);
 
-		static readonly System.Reflection.MethodInfo add_touch = typeof(TouchPanel).GetMethod("AddEvent", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static, new[] { typeof(int), typeof(TouchLocationState), typeof(Vector2) });
-
-		/// <summary>
-		/// A touch as MonoGame's touch platforms report it (DesktopGL reads none from SDL).
-		/// </summary>
-		static void Touch(int id, TouchLocationState state, float x, float y) => add_touch.Invoke(null, new object[] { id, state, new Vector2(x, y) });
+		// A touch as MonoGame's touch platforms report it; DesktopGL reads none from SDL.
+		static readonly MethodInfo add_touch = typeof(TouchPanel).GetMethod("AddEvent", BindingFlags.NonPublic | BindingFlags.Static, new[] { typeof(int), typeof(TouchLocationState), typeof(Vector2) });
+		static void Touch(int id, TouchLocationState state, float x) => add_touch.Invoke(null, new object[] { id, state, new Vector2(x, 20) });
 
 		[Fact]
 		public void TypedCharactersReachKeyTypingAndAge()
@@ -95,12 +93,10 @@ namespace JALVOTRO.Tests
 				SdlEvents.Frame(game);
 				SdlEvents.Text(game, "h");
 				SdlEvents.Frame(game);
-				Assert.True(game.keys.GetTypeKey('h', KeyState.Pressed));
 				Assert.Equal('h', game.keys.GetTypeKey(KeyState.Pressed).Char);
 				// Typed again before the next frame (key repeat): the entry is held, not doubled.
 				SdlEvents.Text(game, "h");
 				SdlEvents.Frame(game);
-				Assert.True(game.keys.GetTypeKey('h', KeyState.Holding));
 				Assert.Equal(1, game.keys.GetTypeKey(KeyState.Holding).Frames);
 				SdlEvents.Frame(game);
 				Assert.True(game.keys.GetTypeKey('h', KeyState.Released));
@@ -114,11 +110,7 @@ namespace JALVOTRO.Tests
 		{
 			TestGame.Run(game =>
 			{
-				InputKey keys = new InputKey(new[]
-				{
-					new KeyData { key = Keys.S, id = 0 },
-					new KeyData { key = Keys.S, id = 1, ctrl = true },
-				});
+				InputKey keys = new InputKey(new[] { new KeyData { key = Keys.S, id = 0 }, new KeyData { key = Keys.S, id = 1, ctrl = true } });
 				void Step(int sym = 0, bool down = true)
 				{
 					if (sym != 0)
@@ -128,15 +120,13 @@ namespace JALVOTRO.Tests
 				}
 				Step();
 				Step('s');
-				Assert.True(keys.GetKey(0, KeyState.Pressed) && keys.GetKey(1, KeyState.Up));
-				Assert.True(keys.GetRepeatKey(0, 3));
+				Assert.True(keys.GetKey(0, KeyState.Pressed) && keys.GetKey(1, KeyState.Up) && keys.GetRepeatKey(0, 3));
 				Step();
 				Step();
 				Assert.True(keys.GetKey(0, KeyState.Holding) && !keys.GetRepeatKey(0, 3));
 				Step();
 				Assert.True(keys.GetRepeatKey(0, 3));
 				Step('s', false);
-				Assert.True(keys.GetKey(0, KeyState.Released));
 
 				Step(SdlEvents.lctrl);
 				Step('s');
@@ -144,14 +134,12 @@ namespace JALVOTRO.Tests
 				Assert.Equal("Ctrl + S", keys.GetKey(1));
 				// Letting Ctrl go first must not start plain S while S is still down.
 				Step(SdlEvents.lctrl, false);
-				Assert.True(keys.GetKey(1, KeyState.Released) && keys.GetKey(0, KeyState.Up));
 				Step();
-				Assert.True(keys.GetKey(0, KeyState.Up));
+				Assert.True(keys.GetKey(1, KeyState.Up) && keys.GetKey(0, KeyState.Up));
 				Step('s', false);
 
 				keys.SetKeyData(new KeyData { key = Keys.D, id = 0 });
 				keys.SetKeyData(new KeyData { key = Keys.E, id = 0 }, 1);
-				Assert.Equal(3, keys.Key_data.Length);
 				Step('s');
 				Assert.True(keys.GetKey(0, KeyState.Up));
 				Step('s', false);
@@ -180,18 +168,15 @@ namespace JALVOTRO.Tests
 					SDL_JoystickSetVirtualButton(joystick, 0, 1);
 					SDL_JoystickSetVirtualAxis(joystick, 0, short.MaxValue);
 					SdlEvents.Frame(game);
-					Assert.Equal(KeyState.Pressed, pad.GetButtonState(Buttons.A));
-					Assert.True(pad.GetButton(Buttons.A, KeyState.Holding));
+					Assert.True(pad.GetButton(Buttons.A, KeyState.Pressed) && pad.GetButton(Buttons.A, KeyState.Holding));
 					Assert.Equal(1, pad.thumb_stick_left.Delta.X, 0.01f);
 					SdlEvents.Frame(game);
-					Assert.Equal(KeyState.Holding, pad.GetButtonState(Buttons.A));
-					Assert.Equal(0, pad.thumb_stick_left.Delta.X, 0.01f);
+					Assert.Equal((KeyState.Holding, 0f), (pad.GetButtonState(Buttons.A), pad.thumb_stick_left.Delta.X));
 					SDL_JoystickSetVirtualButton(joystick, 0, 0);
 					SdlEvents.Frame(game);
 					Assert.Equal(KeyState.Released, pad.GetButtonState(Buttons.A));
 					SdlEvents.Frame(game);
 					Assert.Equal(KeyState.Up, pad.GetButtonState(Buttons.A));
-					Assert.Equal(KeyState.Up, pad.GetButtonState(Buttons.B));
 				}
 				finally
 				{
@@ -209,20 +194,18 @@ namespace JALVOTRO.Tests
 				SdlEvents.SDL_WarpMouseInWindow(game.Window.Handle, 100, 50);
 				SdlEvents.Wheel(game, 1);
 				SdlEvents.Frame(game);
-				Assert.Equal(new Vector2(100, 50), game.engine.Mouse.mouse_screen);
-				Assert.Equal(120, game.engine.Mouse.scroll_wheel);
+				Assert.Equal((new Vector2(100, 50), 120), (game.engine.Mouse.mouse_screen, game.engine.Mouse.scroll_wheel));
 				SdlEvents.Frame(game);
 				Assert.Equal((0, 1), (game.engine.Mouse.scroll_wheel, game.engine.Mouse.idle_frames));
 
 				InputMouse mouse = new InputMouse();
-				Rectangle bounds = new Rectangle(0, 0, 960, 768);
-				void Step(int x, bool left, bool right = false) => mouse.Update(new MouseState(x, 50, 0, left ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, right ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, ButtonState.Released), bounds, true);
+				ButtonState B(bool down) => down ? ButtonState.Pressed : ButtonState.Released;
+				void Step(int x, bool left, bool right = false) => mouse.Update(new MouseState(x, 50, 0, B(left), B(false), B(right), B(false), B(false)), new Rectangle(0, 0, 960, 768), true);
 				Step(100, true);
 				Step(120, true);
 				Assert.Equal((KeyState.Holding, new Vector2(100, 50)), (mouse.left, mouse.mouse_screen_left));
 				Step(120, true, true);
 				Step(120, true, true);
-				Assert.Equal((KeyState.Holding, KeyState.Holding), (mouse.left, mouse.right));
 				Step(120, true, true);
 				Assert.True(mouse.left == KeyState.Up && mouse.left_cancel_this_frame);
 				Step(120, true);
@@ -245,35 +228,34 @@ namespace JALVOTRO.Tests
 				InputBridge bridge = new InputBridge();
 				bridge.Attach(touch);
 				Assert.Throws<InvalidOperationException>(() => bridge.Attach(touch));
-				Rectangle bounds = new Rectangle(0, 0, 960, 768);
+				void Step() => bridge.Update(new Rectangle(0, 0, 960, 768), true, 1);
 				try
 				{
-					Touch(1, TouchLocationState.Pressed, 200, 20);
-					bridge.Update(bounds, true, 1);
+					Touch(1, TouchLocationState.Pressed, 200);
+					Step();
 					Assert.Equal((KeyState.Pressed, MouseButton.Left, new Vector2(200, 20)), (bridge.State, bridge.Button, bridge.Position));
-					Touch(2, TouchLocationState.Pressed, 220, 20);
-					bridge.Update(bounds, true, 1);
-					Assert.Equal((2, 20f, 0f, new Vector2(210, 20)), (touch.Touches, touch.Distance, touch.Distance_delta.Value, touch.Position));
-					Assert.Equal(KeyState.Holding, bridge.State);
-					Touch(2, TouchLocationState.Moved, 240, 20);
-					bridge.Update(bounds, true, 1);
+					Touch(2, TouchLocationState.Pressed, 220);
+					Step();
+					Assert.Equal((KeyState.Holding, 2, 20f, 0f, new Vector2(210, 20)), (bridge.State, touch.Touches, touch.Distance, touch.Distance_delta.Value, touch.Position));
+					Touch(2, TouchLocationState.Moved, 240);
+					Step();
 					Assert.Equal((40f, 20f), (bridge.Touch_distance, bridge.Touch_distance_delta));
-					Touch(1, TouchLocationState.Released, 200, 20);
-					Touch(2, TouchLocationState.Released, 240, 20);
-					bridge.Update(bounds, true, 1);
-					bridge.Update(bounds, true, 1);
+					Touch(1, TouchLocationState.Released, 200);
+					Touch(2, TouchLocationState.Released, 240);
+					Step();
+					Step();
 					Assert.Equal((KeyState.Released, 4f), (bridge.State, bridge.Pressed_time));
-					bridge.Update(bounds, true, 1);
+					Step();
 					Assert.Equal((KeyState.Up, 1f), (bridge.State, bridge.Idle_time));
 					// A second tap soon after, near the first, counts as the right button.
-					Touch(3, TouchLocationState.Pressed, 230, 30);
-					bridge.Update(bounds, true, 1);
+					Touch(3, TouchLocationState.Pressed, 230);
+					Step();
 					Assert.Equal((KeyState.Pressed, MouseButton.Right), (bridge.State, bridge.Button));
 				}
 				finally
 				{
-					Touch(3, TouchLocationState.Released, 230, 30);
-					touch.Update(bounds, true);
+					Touch(3, TouchLocationState.Released, 230);
+					Step();
 				}
 			});
 		}

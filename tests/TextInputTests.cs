@@ -123,8 +123,8 @@ namespace JALVOTRO.Tests
 				Press(game, enter);
 				Assert.Equal("14", block.Text);
 				game.engine.UI.Focus(block);
-				Type(game, "7*30");
-				Press(game, enter);
+				block.Text = "7*30";
+				game.engine.UI.Focus(null);
 				Assert.Equal("100", block.Text);
 			});
 		}

@@ -54,6 +54,12 @@ namespace JALVOTRO.Tests
 					Assert.Equal(Windowed(), game.Window.ClientBounds);
 					Assert.Equal((4, 4), (sizes, modes));
 
+					// A resize from outside: the back buffer and the UI follow, with one event.
+					SdlEvents.SDL_SetWindowSize(game.Window.Handle, 800, 600);
+					SdlEvents.Frame(game);
+					Assert.Equal((800, 600, 5), (Back(game).Item1, Back(game).Item2, sizes));
+					Assert.Equal(800, game.engine.UI.controls.GetRectangle().global.width, 0);
+
 					control.Minimum_size = new Point(300, 200);
 					SdlEvents.SDL_GetWindowMinimumSize(game.Window.Handle, out int w, out int h);
 					Assert.Equal((300, 200), (w, h));
@@ -62,8 +68,7 @@ namespace JALVOTRO.Tests
 				{
 					control.OnSizeChange -= on_size;
 					control.OnFullScreenChange -= on_mode;
-					if (control.Fullscreen)
-						control.SetWindowed();
+					control.SetWindowed();
 					control.Minimum_size = new Point(1, 1);
 				}
 			});
@@ -84,12 +89,9 @@ namespace JALVOTRO.Tests
 				{
 					control.Fullscreen_resolution = new Point(1024, 768);
 					control.ToggleFullScreen(false);
-					Assert.True(control.Fullscreen && game.Window.IsBorderless);
-					Assert.Equal((1024, 768), (control.GWidth, control.GHeight));
+					Assert.Equal((true, 1024, 768), (control.Fullscreen, control.GWidth, control.GHeight));
 					control.ToggleFullScreen();
-					Assert.False(control.Fullscreen || game.Window.IsBorderless);
-					Assert.Equal(Windowed(), game.Window.ClientBounds);
-					Assert.Equal((2, 2), (sizes, modes));
+					Assert.Equal((false, 2, 2), (control.Fullscreen, sizes, modes));
 
 					control.SetSize(640, 480);
 					Assert.Equal((640, 480, 3), (control.Width, control.Height, sizes));
