@@ -30,11 +30,11 @@ namespace JALVOTRO.Tests
 				engine.UI.controls.Transfer(label);
 				int resized = 0;
 				Action on_resize = () => resized++;
-				engine.UI.OnSizeChange += on_resize;
 				try
 				{
 					for (int i = 0; i < 3; i++)
 						game.RunOneFrame();
+					engine.UI.OnSizeChange += on_resize;
 					Assert.True(engine.Metrics.Triangles > 0);
 					Assert.Contains(game.GetBackBuffer(), c => c.R > 200 && c.G < 60 && c.B < 60);
 

@@ -5,6 +5,7 @@ using System.Threading;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
+using JALVOTRO.Drawing;
 using JALVOTRO.Engine;
 using JALVOTRO.Utility;
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -52,7 +53,13 @@ namespace JALVOTRO.Tests
 		protected override void Draw(GameTime game_time)
 		{
 			engine.Draw();
+			// Read before the frame is presented: after the swap the back buffer's content is
+			// undefined.
+			var parameters = GraphicsDevice.PresentationParameters;
+			frame = new Color[parameters.BackBufferWidth * parameters.BackBufferHeight];
+			GraphicsDevice.GetBackBufferData(frame);
 		}
+		private Color[] frame;
 
 		static readonly BlockingCollection<Action> queue = new();
 		static TestGame game;
@@ -84,6 +91,12 @@ namespace JALVOTRO.Tests
 						game.RunOneFrame();
 					}
 					action(game);
+					// Tests that draw on their own leave shared draw state behind: the last applied
+					// pass, and the default effects' projection that any UIHandler's SizeChange sets.
+					EffectPassUtility.last_effect = null;
+					Point size = game.engine.Window_control.Size;
+					new DrawBatchSystem<VertexPositionColorTexture, DrawTexture>(1).UpdateMatrix(size.X, size.Y);
+					new DrawBatchSystem<VertexPositionColor2Texture, DrawMultiTexture>(1).UpdateMatrix(size.X, size.Y);
 				}
 				catch (Exception e)
 				{
@@ -97,13 +110,8 @@ namespace JALVOTRO.Tests
 		}
 
 		/// <summary>
-		/// The back buffer's pixels after the last drawn frame.
+		/// The back buffer's pixels of the last drawn frame.
 		/// </summary>
-		public Color[] GetBackBuffer()
-		{
-			Color[] pixels = new Color[GraphicsDevice.PresentationParameters.BackBufferWidth * GraphicsDevice.PresentationParameters.BackBufferHeight];
-			GraphicsDevice.GetBackBufferData(pixels);
-			return pixels;
-		}
+		public Color[] GetBackBuffer() => frame;
 	}
 }
