@@ -22,6 +22,8 @@ namespace JALVOTRO.Tests
 			var glyphs = new List<SpriteFont.Glyph> { new() { Character = ' ', Width = 3, WidthIncludingBearings = 3 } };
 			foreach (var (c, x) in new[] { ('?', 24), ('c', 16), ('a', 0), ('b', 8) })
 				glyphs.Add(new() { Character = c, BoundsInTexture = new Rectangle(x, 0, 6, 8), Cropping = new Rectangle(0, 0, 6, 8), Width = 6, RightSideBearing = 1, WidthIncludingBearings = 7 });
+			// 'd' draws as 'a' with a left bearing of 2
+			glyphs.Add(new() { Character = 'd', BoundsInTexture = new Rectangle(0, 0, 6, 8), Cropping = new Rectangle(0, 0, 6, 8), LeftSideBearing = 2, Width = 6, RightSideBearing = 1, WidthIncludingBearings = 9 });
 			return new Font(texture, glyphs.ToArray(), 1, 10, '?');
 		}
 
@@ -59,6 +61,8 @@ namespace JALVOTRO.Tests
 				Assert.Equal(new Vector2(15, 10), font.MeasureString("ab"));
 				Assert.Equal(new Vector3(10, 20, 0), quads[0][0].Position);
 				Assert.Equal(new Vector2(8 / 32f, 0), quads[1][0].TextureCoordinate);
+				// a left bearing past the line's first glyph adds to the spacing
+				Assert.Equal(new Vector2(17, 10), font.MeasureString("ad"));
 
 				// A colour tag recolours what follows, a break starts a new line, a bad tag and an
 				// unknown letter draw as '?'.
@@ -82,8 +86,9 @@ namespace JALVOTRO.Tests
 				TextureData atlas = new TextureData(new Texture2D(game.GraphicsDevice, 64, 8));
 				font.ChangeTexture(atlas, new Vector2(32, 0));
 				quads.Clear();
-				font.DrawString((t, v) => { Assert.Same(atlas, t.Data); Add(t, v); }, "b", Vector2.Zero, Color.White);
+				font.DrawString((t, v) => { Assert.Same(atlas, t.Data); Add(t, v); }, "bz", Vector2.Zero, Color.White);
 				Assert.Equal(new Vector2(40 / 64f, 0), quads[0][0].TextureCoordinate);
+				Assert.Equal(new Vector2(56 / 64f, 0), quads[1][0].TextureCoordinate);
 			});
 		}
 	}

@@ -59,6 +59,8 @@ namespace JALVOTRO.Tests
 				Assert.Equal(20 + font.Line_spacing, quads[0].vert_rb.Position.Y);
 				Assert.True(quads[3].vert_rb.Position.Y > 20 + font.Line_spacing);
 
+				// Each glyph after the first also steps over its left bearing, so a run of 'i' spans their advances.
+				Assert.Equal(10 * font['i'].WidthIncludingBearings, font.MeasureString("iiiiiiiiii").X, 3);
 				Vector2 measured = font.MeasureString(text);
 				Assert.Equal(new Vector2(end.X, font.Line_spacing), measured);
 				var centred = Draw(c => font.DrawStringCenter(c, text, new Vector2(100, 100), Color.White), out _);

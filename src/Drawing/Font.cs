@@ -142,7 +142,7 @@ namespace JALVOTRO.Drawing
                     first_character = false;
                 }
                 else
-                    current.X += Spacing * scale;
+                    current.X += (Spacing + glyph.LeftSideBearing) * scale;
 
                 Vector2 char_position = current;
                 char_position.X += glyph.Cropping.X * scale;
@@ -176,8 +176,8 @@ namespace JALVOTRO.Drawing
                 // Add quad on batch
                 add(draw_texture, vert);
 
-                // Advance past the glyph; the Spacing between characters is added before the next
-                // glyph, not here.
+                // Advance past the glyph; the Spacing and the next glyph's left bearing are added
+                // before that glyph, not here.
                 current.X += (glyph.Width + glyph.RightSideBearing) * scale;
             }
             return current;
@@ -264,7 +264,7 @@ namespace JALVOTRO.Drawing
                     first_character = false;
                 }
                 else
-                    current.X += Spacing * scale;
+                    current.X += (Spacing + glyph.LeftSideBearing) * scale;
 
                 Vector2 char_position = current;
                 char_position.X += glyph.Cropping.X * scale;
@@ -350,7 +350,7 @@ namespace JALVOTRO.Drawing
                     first_in_line = false;
                 }
                 else
-                    current.X += Spacing * scale;
+                    current.X += (Spacing + glyph.LeftSideBearing) * scale;
 
                 current.X += (glyph.Width + glyph.RightSideBearing) * scale;
                 size.X = Max(size.X, current.X);
@@ -424,7 +424,7 @@ namespace JALVOTRO.Drawing
                     first_in_line = false;
                 }
                 else
-                    current.X += Spacing * scale;
+                    current.X += (Spacing + glyph.LeftSideBearing) * scale;
 
                 current.X += (glyph.Width + glyph.RightSideBearing) * scale;
                 size.X = Max(size.X, current.X);
@@ -434,8 +434,8 @@ namespace JALVOTRO.Drawing
         }
         /// <summary>
         /// Adds up the width from id up to the next space, newline or recognised tag and checks
-        /// that it stays under width. The start x is truncated to whole units, and Spacing is added
-        /// before every glyph, including the first.
+        /// that it stays under width. The start x is truncated to whole units, and Spacing and the
+        /// left bearing are added before every glyph, including the first.
         /// </summary>
         private bool WordFits(ReadOnlySpan<char> text, int width, int id, float x, float scale, bool markup)
         {
@@ -456,7 +456,7 @@ namespace JALVOTRO.Drawing
                 }
                 var glyph = this[a];
 
-                x += Spacing * scale;
+                x += (Spacing + glyph.LeftSideBearing) * scale;
                 x += (glyph.Width + glyph.RightSideBearing) * scale;
                 id++;
             }
@@ -468,6 +468,7 @@ namespace JALVOTRO.Drawing
             {
                 regions[i].OffsetGlyphsInAtlas(amount);
             }
+            glyph_default.BoundsInTexture.Offset(amount);
         }
         /// <summary>
         /// glyph_offset moves every glyph's bounds in place, so calling this twice shifts them

@@ -193,7 +193,7 @@ namespace JALVOTRO.Drawing.FreeType {
 								if(new_line && mono_space == ' ') {
 									cursor.X = Max(0, glyph.LeftSideBearing * scale);
 									new_line = false;
-								} else cursor.X += Spacing * scale;
+								} else cursor.X += (Spacing + (mono_space == ' ' ? glyph.LeftSideBearing : 0)) * scale;
 
 								Vector2 position_v2 = cursor;
 								position_v2.X += glyph.Cropping.X * scale;
@@ -241,7 +241,7 @@ namespace JALVOTRO.Drawing.FreeType {
 				if(new_line && mono_space == ' ') {
 					cursor.X = Max(0, pglyph.LeftSideBearing * scale);
 					new_line = false;
-				} else cursor.X += Spacing * scale;
+				} else cursor.X += (Spacing + (mono_space == ' ' ? pglyph.LeftSideBearing : 0)) * scale;
 
 				Vector2 p_position_v2 = cursor;
 				p_position_v2.X += pglyph.Cropping.X * scale;
@@ -389,7 +389,7 @@ namespace JALVOTRO.Drawing.FreeType {
 				if(new_line && mono_space == ' ') {
 					cursor.X = Max(0, glyph.LeftSideBearing * scale);
 					new_line = false;
-				} else cursor.X += Spacing * scale;
+				} else cursor.X += (Spacing + (mono_space == ' ' ? glyph.LeftSideBearing : 0)) * scale;
 
 				Vector2 glyph_position = cursor;
 				glyph_position.X += glyph.Cropping.X * scale;
@@ -480,7 +480,7 @@ namespace JALVOTRO.Drawing.FreeType {
 				if(new_line && mono_space == ' ') {
 					cursor.X = Max(0, glyph.LeftSideBearing * scale);
 					new_line = false;
-				} else cursor.X += Spacing * scale;
+				} else cursor.X += (Spacing + (mono_space == ' ' ? glyph.LeftSideBearing : 0)) * scale;
 
 				if(mono_space != ' ')
 					glyph = this[mono_space];
@@ -559,7 +559,7 @@ namespace JALVOTRO.Drawing.FreeType {
 				if(new_line && mono_space == ' ') {
 					cursor.X = Max(0, glyph.LeftSideBearing * scale);
 					new_line = false;
-				} else cursor.X += Spacing * scale;
+				} else cursor.X += (Spacing + (mono_space == ' ' ? glyph.LeftSideBearing : 0)) * scale;
 
 				if(mono_space != ' ')
 					glyph = this[mono_space];
@@ -597,7 +597,7 @@ namespace JALVOTRO.Drawing.FreeType {
 				}
 
 				SpriteFont.Glyph glyph = this[character];
-				x += Spacing * scale;
+				x += (Spacing + glyph.LeftSideBearing) * scale;
 				x += (glyph.Width + glyph.RightSideBearing) * scale;
 			}
 			return x < width;
