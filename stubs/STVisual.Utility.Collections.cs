@@ -1,6 +1,9 @@
 // Stands in for the collections of the maker's STVisual.Utility library (not published). Written
 // from their callers in src/, only the members they use.
 using System;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 
 namespace STVisual.Utility
@@ -179,9 +182,30 @@ namespace STVisual.Utility
 			return Items[Count++];
 		}
 
+		/// <summary>
+		/// Appends the first count items. With Populate set, their fields are copied into this
+		/// array's own pooled objects, so two pools never share an object.
+		/// </summary>
 		public void AppendEnd(T[] items, int count)
 		{
-			Add(items, count);
+			if (!Populate)
+			{
+				Add(items, count);
+				return;
+			}
+			for (int i = 0; i < count; i++)
+				copy_fields(items[i], GetNext());
+		}
+
+		static readonly Action<T, T> copy_fields = CopyFields();
+
+		static Action<T, T> CopyFields()
+		{
+			var from = Expression.Parameter(typeof(T));
+			var to = Expression.Parameter(typeof(T));
+			var fields = typeof(T).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+				.Where(f => !f.IsInitOnly).Select(f => (Expression)Expression.Assign(Expression.Field(to, f), Expression.Field(from, f)));
+			return Expression.Lambda<Action<T, T>>(Expression.Block(fields.Append(Expression.Empty())), from, to).Compile();
 		}
 	}
 

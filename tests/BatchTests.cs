@@ -117,6 +117,13 @@ namespace JALVOTRO.Tests
 				// already in order: the join is kept
 				Assert.Equal(5, left.MergeSort(Sprites(a, 10, 11)));
 				Assert.Equal(0, Sprites(a).MergeSort(left));
+				// each collection keeps its own pooled entries: refilled, neither writes into the other
+				left.Clear();
+				right.Clear();
+				void Fill(DrawSpriteCollection<VertexPositionColorTexture, DrawTexture> c, params float[] sort) { foreach (float p in sort) c.GetNext().sort_position = p; }
+				Fill(left, 10, 30, 50, 70);
+				Fill(right, 20, 40);
+				Assert.Equal(new float[] { 10, 30, 50, 70 }, left.GetArray().ToArray().Select(s => s.sort_position));
 
 				// The threaded fill hands out the batches in order, whichever thread filled them:
 				// cut at the texture change and where a batch is full.
@@ -159,16 +166,28 @@ namespace JALVOTRO.Tests
 					use_multi_texture = true,
 					multi_texture_offset = new Vector2(0.5f, 0),
 				};
+				// the same below through the panel's own effect
+				Panel with_effect = new Panel(new ContentRectangle(400, 450, 64, 32), new SimpleSprite(new TextureData(texture)))
+				{
+					use_multi_texture = true,
+					multi_texture_offset = new Vector2(0.5f, 0),
+					Effect = game.engine.Data.Shader_multiply.Effect,
+				};
 				game.engine.UI.controls.Transfer(panel);
+				game.engine.UI.controls.Transfer(with_effect);
 				try
 				{
 					game.RunOneFrame();
-					Color pixel = game.GetBackBuffer()[416 * game.GraphicsDevice.PresentationParameters.BackBufferWidth + 416];
-					Assert.True(pixel.R < 40 && pixel.G > 200 && pixel.B < 40, pixel.ToString());
+					foreach (int y in new[] { 416, 466 })
+					{
+						Color pixel = game.GetBackBuffer()[y * game.GraphicsDevice.PresentationParameters.BackBufferWidth + 416];
+						Assert.True(pixel.R < 40 && pixel.G > 200 && pixel.B < 40, pixel.ToString());
+					}
 				}
 				finally
 				{
 					game.engine.UI.controls.Remove(panel);
+					game.engine.UI.controls.Remove(with_effect);
 					texture.Dispose();
 				}
 			});

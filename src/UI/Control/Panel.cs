@@ -68,9 +68,10 @@ namespace JALVOTRO.UI.Control
                         var temp = Ui.Multi_batch.Layers[0].effect;
                         Ui.Multi_batch.Layers[0].effect = effect;
                         graphics.Draw(Ui.Multi_batch.Layers[0], rectangle.GetDrawRectangle(offset), color * opacity * this.opacity, multi_texture_offset, rectangle.global.zoom);
-                        // Flushed again before restoring the previous effect, otherwise later
+                        // Flushed before restoring the previous effect, otherwise later
                         // sprites in the same batch would use this shader.
-                        Ui.DrawBatch();
+                        Ui.Multi_batch.Draw();
+                        Ui.Multi_batch.Clear();
                         Ui.Multi_batch.Layers[0].effect = temp;
                     }
                     else
