@@ -216,6 +216,12 @@ namespace JALVOTRO.Tests
 				// Leaving the window drops the buttons straight to Up.
 				Step(2000, true);
 				Assert.Equal(KeyState.Up, mouse.left);
+				// Idle frames count only while the pointer rests.
+				Step(130, false);
+				Step(200, false);
+				Assert.Equal(0, mouse.idle_frames);
+				Step(200, false);
+				Assert.Equal(1, mouse.idle_frames);
 			});
 		}
 

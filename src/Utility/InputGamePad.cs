@@ -641,9 +641,9 @@ namespace JALVOTRO.Utility {
                 ReleaseMouse();
                 return;
             }
-            GetScreenPosition(bounds);
             UpdateState(bounds, is_active);
             CalculateIdleFrames();
+            GetScreenPosition(bounds);
             GetPressedPositions();
             InputKey.NextState(ref back, state.XButton1 == ButtonState.Pressed);
             InputKey.NextState(ref forward, state.XButton2 == ButtonState.Pressed);
