@@ -146,7 +146,7 @@ namespace JALVOTRO.Tests
 				Assert.All(filled.GetPixels(), c => Assert.Equal(new Color(0, 255, 0), c));
 				DXT5 alpha = new DXT5(8, 4);
 				alpha.FillAlpha();
-				Assert.All(alpha.GetPixels(), c => Assert.Equal(1, c.A));
+				Assert.All(alpha.GetPixels(), c => Assert.Equal(new Color(0, 0, 0, 1), c));
 			});
 		}
 	}

@@ -87,7 +87,7 @@ namespace JALVOTRO.Image.DXT
         /// </summary>
         public void FillAlpha()
         {
-            for (int i = 0; i < this.Data.Length; i += 8)
+            for (int i = 0; i < this.Data.Length; i += 16)
             {
                 this.Data[i] = 1;
             }
