@@ -86,8 +86,10 @@ namespace JALVOTRO.Tests
 		}
 
 		static DrawSpriteCollection<VertexPositionColorTexture, DrawTexture> Sprites(DrawTexture texture, params float[] sort)
+			=> Fill(new DrawSpriteCollection<VertexPositionColorTexture, DrawTexture>(), texture, sort);
+
+		static DrawSpriteCollection<VertexPositionColorTexture, DrawTexture> Fill(DrawSpriteCollection<VertexPositionColorTexture, DrawTexture> collection, DrawTexture texture, params float[] sort)
 		{
-			var collection = new DrawSpriteCollection<VertexPositionColorTexture, DrawTexture>();
 			foreach (float position in sort)
 			{
 				var sprite = collection.GetNext();
@@ -120,9 +122,8 @@ namespace JALVOTRO.Tests
 				// each collection keeps its own pooled entries: refilled, neither writes into the other
 				left.Clear();
 				right.Clear();
-				void Fill(DrawSpriteCollection<VertexPositionColorTexture, DrawTexture> c, params float[] sort) { foreach (float p in sort) c.GetNext().sort_position = p; }
-				Fill(left, 10, 30, 50, 70);
-				Fill(right, 20, 40);
+				Fill(left, a, 10, 30, 50, 70);
+				Fill(right, a, 20, 40);
 				Assert.Equal(new float[] { 10, 30, 50, 70 }, left.GetArray().ToArray().Select(s => s.sort_position));
 
 				// The threaded fill hands out the batches in order, whichever thread filled them:
