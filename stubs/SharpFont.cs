@@ -79,6 +79,7 @@ namespace SharpFont
 		public unsafe int GlyphCount => (int)Rec->num_glyphs;
 		public unsafe bool IsScalable => (Rec->face_flags & 1) != 0;
 		public unsafe short Height => Rec->height;
+		public unsafe ushort UnitsPerEM => Rec->units_per_EM;
 		public unsafe GlyphSlot Glyph => new GlyphSlot(Rec->glyph);
 
 		public void SetCharSize(Fixed26Dot6 width, Fixed26Dot6 height, uint horizontalResolution, uint verticalResolution)

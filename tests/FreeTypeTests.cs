@@ -58,6 +58,8 @@ namespace JALVOTRO.Tests
 				// 'A' stands on the baseline, one line spacing below the top; 'y' hangs below it.
 				Assert.Equal(20 + font.Line_spacing, quads[0].vert_rb.Position.Y);
 				Assert.True(quads[3].vert_rb.Position.Y > 20 + font.Line_spacing);
+				// The face's own line spacing is in pixels at its size: between one and two ems.
+				Assert.InRange(font.Font.Line_spacing, font.Font.Scale, 2 * font.Font.Scale);
 
 				// Each glyph after the first also steps over its left bearing, so a run of 'i' spans their advances.
 				Assert.Equal(10 * font['i'].WidthIncludingBearings, font.MeasureString("iiiiiiiiii").X, 3);

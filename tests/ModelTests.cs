@@ -14,10 +14,10 @@ namespace JALVOTRO.Tests
 		const string obj = "# square\no Square\nv -1 -1 0\nv 1 -1 0\nv 1 1 0\nv -1 1 0\n\nvt 0 0\nvt 1 0\nvt 1 1\nvt 0 1\n"
 			+ "vn 0 0 1\nvn 0 1 0\nvn 1 0 0\nvn 0 0 -1\ns off\nf 1/1/1 2/2/1 3/3/1\nf 1/1 3/3 4/4\n";
 
-		static Model3D Import()
+		static Model3D Import(string text = obj)
 		{
 			string path = Path.Combine(Path.GetTempPath(), "jalvotro_square.obj");
-			File.WriteAllText(path, obj);
+			File.WriteAllText(path, text);
 			return Model3D.ImportOBJ(path);
 		}
 
@@ -30,6 +30,8 @@ namespace JALVOTRO.Tests
 			// OBJ counts v up from the bottom of the image, textures down from the top.
 			Assert.Equal(new Vector2[] { new(0, 1), new(1, 1), new(1, 0), new(0, 1), new(1, 0), new(0, 0) }, model.Textcoords);
 			Assert.Equal(new[] { 0, 1, 2, 3, 4, 5 }, model.Indices);
+			// The same square as one four-cornered face gives the same two triangles.
+			Assert.Equal(model.Vertices, Import(obj[..obj.IndexOf("f ")] + "f 1/1/1 2/2/1 3/3/1 4/4/1\n").Vertices);
 		}
 
 		[Fact]

@@ -99,8 +99,14 @@ namespace JALVOTRO.M3D
                         GetNormal(parts);
                         break;
                     case "f":
-                        // Each space-separated corner after "f" becomes one face entry.
-                        for (int j = 1; j < parts.Length; j++) faces.Add(new(parts[j].Split('/')));
+                        // A face of more than three corners is split into a fan of triangles
+                        // that share its first corner: 1 2 3, 1 3 4, and so on.
+                        for (int j = 3; j < parts.Length; j++)
+                        {
+                            faces.Add(new(parts[1].Split('/')));
+                            faces.Add(new(parts[j - 1].Split('/')));
+                            faces.Add(new(parts[j].Split('/')));
+                        }
                         break;
                 }
             }

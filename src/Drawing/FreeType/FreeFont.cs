@@ -12,7 +12,7 @@ public class FreeFont : IDisposable {
 	public int Scale { get; private set; }
 	public int Glyphs => face.GlyphCount;
 	public bool Scalable => face.IsScalable;
-	public float Line_spacing => face.Height;
+	public float Line_spacing => face.Height * Scale / (float)face.UnitsPerEM;
 
 	public FreeFont(string path, int scale) {
 		Scale = scale;
