@@ -121,6 +121,7 @@ namespace JALVOTRO.Tests
 				Step();
 				Step('s');
 				Assert.True(keys.GetKey(0, KeyState.Pressed) && keys.GetKey(1, KeyState.Up) && keys.GetRepeatKey(0, 3));
+				Assert.True(keys.GetKey(Keys.S, KeyState.Pressed) && !keys.GetKey(Keys.S, KeyState.Up));
 				Step();
 				Step();
 				Assert.True(keys.GetKey(0, KeyState.Holding) && !keys.GetRepeatKey(0, 3));
@@ -256,7 +257,7 @@ namespace JALVOTRO.Tests
 					// A second tap soon after, near the first, counts as the right button.
 					Touch(3, TouchLocationState.Pressed, 230);
 					Step();
-					Assert.Equal((KeyState.Pressed, MouseButton.Right), (bridge.State, bridge.Button));
+					Assert.Equal((KeyState.Pressed, MouseButton.Right, 1), (bridge.State, bridge.Button, touch.Pressed_frames));
 				}
 				finally
 				{

@@ -80,6 +80,7 @@ namespace JALVOTRO.Tests
 			TestGame.Run(game =>
 			{
 				WindowControl control = new WindowControl(game.graphics, game.Window);
+				Assert.Equal((game.Window.ClientBounds.Width, game.Window.ClientBounds.Height), (control.Width, control.Height));
 				int sizes = 0, modes = 0;
 				string[] dropped = null;
 				control.OnSizeChange += () => sizes++;

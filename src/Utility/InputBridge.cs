@@ -202,9 +202,9 @@ namespace JALVOTRO.Utility {
                 case KeyState.Released:
                     Pressed_time = 0;
                     if (touch.State == KeyState.Pressed) {
-                        // Unlike the Up branch, a re-press straight from Released checks only the
-                        // time, not the distance.
-                        if (Idle_time < double_touch_threshold) {
+                        // As in the Up branch, a re-press straight from Released checks the time and
+                        // the distance.
+                        if (Idle_time < double_touch_threshold && (Vector2.Distance(Position_pressed, Position) < double_touch_distance)) {
                             Button = MouseButton.Right;
                         } else {
                             Button = MouseButton.Left;

@@ -364,9 +364,9 @@ namespace JALVOTRO.Utility {
             return false;
         }
         public bool GetKey(Keys key, KeyState state) {
-            // Checks both the non-typing and typing key lists, since a key lands in only one of
-            // them depending on its char value.
-            return input_collection.GetKeyState(key) == state || input_collection.GetTypeKeyState(key) == state;
+            // A key lands in only one of the non-typing and typing lists, depending on its char
+            // value, so only that list is asked.
+            return (InputKeyCollection.KeyTypeInRange((char)key) ? input_collection.GetTypeKeyState(key) : input_collection.GetKeyState(key)) == state;
         }
         public bool GetTypeKey(Keys key, KeyState state) {
             if (typing != null) {

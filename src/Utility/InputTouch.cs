@@ -149,10 +149,12 @@ namespace JALVOTRO.Utility
         private void Idle()
         {
             InputKey.NextState(ref state, false);
-            // Idle frames are counted only once the state has fully returned to Up.
+            // Idle frames are counted only once the state has fully returned to Up, and the press
+            // count starts again from there.
             if (state == KeyState.Up)
             {
                 Idle_frames++;
+                Pressed_frames = 0;
             }
 
             Touches = 0;

@@ -113,8 +113,8 @@ namespace JALVOTRO.Utility
 			try
 			{
 				form.AllowDrop = true;
-				form.DragEnter += (object sender, DragEventArgs e) => { DragEnter?.Invoke(sender, e); };
-				form.DragDrop += (object sender, DragEventArgs e) => { DragDrop?.Invoke(sender, e); };
+				form.DragEnter += FormDragEnter;
+				form.DragDrop += FormDragDrop;
 			}
 			catch
 			{
@@ -123,7 +123,7 @@ namespace JALVOTRO.Utility
 			window.AllowUserResizing = true;
 			// The starting bounds are the baseline that SizeChanged compares against, so only a
 			// real change resizes the back buffer.
-			last_bounds = window.ClientBounds;
+			current_bounds = last_bounds = window.ClientBounds;
 			window.ClientSizeChanged += SizeChanged;
 		}
 		/// <summary>
@@ -300,8 +300,14 @@ namespace JALVOTRO.Utility
 		/// </summary>
 		public void Dispose()
 		{
-			// Only the window subscription is removed; the form's drag handlers stay attached.
 			window.ClientSizeChanged -= SizeChanged;
+			if (form != null)
+			{
+				form.DragEnter -= FormDragEnter;
+				form.DragDrop -= FormDragDrop;
+			}
 		}
+		private void FormDragEnter(object sender, DragEventArgs e) { DragEnter?.Invoke(sender, e); }
+		private void FormDragDrop(object sender, DragEventArgs e) { DragDrop?.Invoke(sender, e); }
 	}
 }
