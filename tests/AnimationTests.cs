@@ -78,6 +78,17 @@ namespace JALVOTRO.Tests
 				Assert.Null(box.Ui);
 				Assert.Equal(1, closed);
 				Assert.Equal(2, ended);
+
+				// With instant animations, an end handler may start the next animation.
+				var next = Box(0, 0, 10, 10);
+				ui.AddControl(next);
+				ui.instant_animation = true;
+				Animation follow = Make(Fade(0.5f));
+				int follows = 0;
+				next.OnAnimationEnd += () => { if (follows++ == 0) next.SetAnimation(follow); };
+				next.SetAnimation(Make(Fade(0f)));
+				Step(ui, mouse);
+				Assert.Same(follow, next.Current_animation);
 			});
 		}
 	}

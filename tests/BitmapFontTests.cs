@@ -38,14 +38,20 @@ namespace JALVOTRO.Tests
 				Label label = new Label(MakeFont(game.GraphicsDevice)) { Text = "<!#00ff00>abc", Zoom_local = 2, Location_local = new Vector2(150, 200) };
 				Assert.Equal(new Vector2(23, 10), label.Size_local);
 				game.engine.UI.controls.Transfer(label);
+				// Text split by letters fills a 20 px line with as many letters as fit: two.
+				var box = new ControlCollection(new ContentRectangle(150, 300, 20, 40));
+				box.Transfer(new LongText(MakeFont(game.GraphicsDevice)) { Text = "aaaaaa", split_letters = true, horizontal_alignment = HorizontalAlignment.Stretch, Color = new Color(0, 255, 0) });
+				game.engine.UI.controls.Transfer(box);
 				game.RunOneFrame();
 				Color[] pixels = game.GetBackBuffer();
 				int width = game.GraphicsDevice.PresentationParameters.BackBufferWidth;
 				Color at(int x, int y) => pixels[(400 + y) * width + 300 + x];
 				label.Close();
+				box.Close();
 				Assert.Equal(new Color(0, 255, 0), at(5, 8));   // inside 'a', drawn twice as large
 				Assert.Equal(new Color(0, 255, 0), at(37, 8));  // inside 'c' at 2 * 16 + 5
 				Assert.NotEqual(new Color(0, 255, 0), at(14, 8)); // gap between 'a' and 'b'
+				Assert.Equal(new Color(0, 255, 0), pixels[304 * width + 158]); // the second 'a' of the first line
 			});
 		}
 

@@ -110,6 +110,16 @@ namespace JALVOTRO.Tests
 				Assert.Equal("", block.Text);
 				Press(game, ctrl, 'v');
 				Assert.Equal("worldworlhello world", block.Text);
+
+				// Backspace and Delete remove a selection wherever the cursor is.
+				game.engine.UI.Focus(null);
+				game.engine.UI.Focus(block);
+				Press(game, back);
+				Assert.Equal("", block.Text);
+				Type(game, "xy");
+				Press(game, shift, home);
+				Press(game, delete);
+				Assert.Equal("", block.Text);
 			});
 		}
 

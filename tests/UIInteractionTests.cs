@@ -73,6 +73,12 @@ namespace JALVOTRO.Tests
 				Click(ui, mouse, 399, 250);
 				Assert.Equal(1f, slider.Value);
 				Assert.Equal(190, slider.knob.GetRectangleGlobal().global.x);
+				// Steps count from the minimum and stay under the maximum.
+				(slider.MinValue, slider.MaxValue) = (0.1f, 0.8f);
+				slider.Value = 0.6f;
+				Assert.Equal(0.6f, slider.Value, 4);
+				slider.Value = 0.8f;
+				Assert.Equal(0.8f, slider.Value, 4);
 
 				// The wheel goes to the scroll panel under the mouse; the bar drags it back.
 				ScrollPanel panel = new ScrollPanel(new ContentRectangle(300, 150, 100, 100)) { Max_offset = new Vector2(0, 300) };
@@ -139,15 +145,25 @@ namespace JALVOTRO.Tests
 				Assert.Null(popup.Ui);
 				Assert.False(ui.HasNestedControl(button));
 				Assert.Null(ui.GetTagged(7));
+
+				// A second popup on the button, opened without closing the first, stays open.
+				var second = Box(200, 150, 80, 60);
+				Click(ui, mouse, 110, 110);
+				ui.AddControl(second);
+				ui.AddNestedControl(second, button, false, false);
+				Click(ui, mouse, 210, 170);
+				Assert.Same(ui, second.Ui);
+				Assert.True(ui.RemoveNestedControlsByParent(button));
 			});
 		}
 
 		[Fact]
 		public void IdItemsSortInNaturalOrder()
 		{
-			var items = new[] { "item10", "itemb3", "v2.10", "item2", "box", "v2.9", "itema3", "item1" }.Select((n, i) => new IdItem(i, n)).ToArray();
+			var items = new[] { "item10b", "item10", "itemb3", "v2.10", "item2", "boxes", "box", "v2.9", "itema3", "item1" }.Select((n, i) => new IdItem(i, n)).ToArray();
 			Array.Sort(items, (x, y) => IdItem.Smaller(x, y) ? -1 : IdItem.Smaller(y, x) ? 1 : 0);
-			Assert.Equal(new[] { "box", "item1", "item2", "item10", "itema3", "itemb3", "v2.9", "v2.10" }, items.Select(i => i.name));
+			// A name that starts another comes first.
+			Assert.Equal(new[] { "box", "boxes", "item1", "item2", "item10", "item10b", "itema3", "itemb3", "v2.9", "v2.10" }, items.Select(i => i.name));
 		}
 	}
 }

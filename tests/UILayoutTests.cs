@@ -95,6 +95,15 @@ namespace JALVOTRO.Tests
 				Assert.Equal(30, text.Size.Y);
 				panel.Offset = new Vector2(5, -500);
 				Assert.Equal(new Vector2(0, -220), panel.Offset);
+				// With nothing to scroll, the bar rests at the start of its track.
+				panel.Max_offset = Vector2.Zero;
+				Step(ui, mouse);
+				Assert.Equal(135, Global(bar).Y);
+				int unset = 0;
+				panel.OnContentUnset += () => unset++;
+				panel.RemoveContent();
+				panel.RemoveContent();
+				Assert.Equal(1, unset);
 
 				// A grid child moving itself to the top while the grid updates skips no sibling.
 				int[] updates = new int[3];
@@ -102,6 +111,70 @@ namespace JALVOTRO.Tests
 				{ int k = i; cells[k].OnUpdate += () => { if (updates[k]++ == 0 && k == 0) grid.MoveToTop(cells[0]); }; }
 				Step(ui, mouse);
 				Assert.Equal(new[] { 2, 1, 1 }, updates);
+				// Nor does a collection's child removing itself.
+				var list = Box(0, 0, 10, 10);
+				root.Transfer(list);
+				var kids = new[] { Box(0, 0, 1, 1), Box(0, 0, 1, 1) };
+				int later = 0;
+				list.Transfer(kids[0]);
+				list.Transfer(kids[1]);
+				kids[0].OnUpdate += () => list.Remove(kids[0]);
+				kids[1].OnUpdate += () => later++;
+				Step(ui, mouse);
+				Assert.Equal(1, later);
+			});
+		}
+
+		/// <summary>
+		/// Records the opacity and offset that its parent draws it with.
+		/// </summary>
+		class Probe : ControlCollection
+		{
+			public float drawn_opacity = -1;
+			public Vector2 drawn_at = new(-1);
+			public Probe(float height) : base(new ContentRectangle(0, 0, 20, height)) { }
+			public override void Draw(DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer, float opacity, Vector2 offset)
+			{
+				(drawn_opacity, drawn_at) = (opacity, offset);
+				base.Draw(layer, opacity, offset);
+			}
+		}
+
+		[Fact]
+		public void CulledCollectionsAndStacksDrawWhatShows()
+		{
+			TestGame.Run(game =>
+			{
+				UIHandler ui = new UIHandler(game.GraphicsDevice, game.keys);
+				ui.SizeChange(new Point(400, 300));
+				var view = Box(0, 100, 400, 300);
+				ui.AddControl(view);
+				// A half-transparent culled collection passes its opacity on once.
+				var faded = new ControlCollection(new(0, 0, 100, 100)) { draw_only_on_parent = true, Opacity = 0.5f };
+				var in_faded = new Probe(10);
+				faded.Transfer(in_faded);
+				// An optimized stack that starts below the view's top draws its rows from the first.
+				var rows = new Stack(new ContentRectangle(100, 100, 20, 0)) { draw_only_on_parent = true, Optimized = true };
+				var row = new Probe(20);
+				rows.Transfer(row);
+				rows.Transfer(new Probe(20));
+				// An absolutely placed culled stack draws its rows at its own place.
+				var placed = new Stack(new ContentRectangle(200, 50, 20, 0) { absolute_position = true }) { draw_only_on_parent = true };
+				var in_placed = new Probe(20);
+				placed.Transfer(in_placed);
+				// A culled grid that starts above the view draws the row that shows.
+				var grid = new Grid(new ContentRectangle(300, -150, 20, 0), 1, 2) { draw_only_on_parent = true };
+				grid.SetRow(SizeType.Pixels, 200);
+				var in_grid = new Probe(20);
+				grid.Transfer(in_grid, 0, 1);
+				foreach (IControl control in new IControl[] { faded, rows, placed, grid })
+					view.Transfer(control);
+				Step(ui, new InputMouse());
+				ui.Draw();
+				Assert.Equal(0.5f, in_faded.drawn_opacity);
+				Assert.Equal(new Vector2(100, 200), row.drawn_at);
+				Assert.Equal(new Vector2(200, 50), in_placed.drawn_at);
+				Assert.Equal(new Vector2(300, 150), in_grid.drawn_at);
 			});
 		}
 

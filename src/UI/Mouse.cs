@@ -263,6 +263,7 @@ namespace JALVOTRO.UI
 						if (Control != null && (Control.button & Button) != 0)
 						{
 							Control.MousePress(this);
+							control_pressed = true;
 						}
 					}
 					else

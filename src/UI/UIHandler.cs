@@ -255,8 +255,8 @@ namespace JALVOTRO.UI
                             nested_controls[i].Close(this);
                         }
                         // This branch returns early, so the mouse_over_limit and tooltip settings
-                        // below are not applied to the entry added here.
-                        nested_controls.Add(new NestedControl(null, control, null));
+                        // are applied to the entry here.
+                        nested_controls.Add(new NestedControl(parent, control, null, check_for_mouse_over) { mouse_over_limit = mouse_over_limit, tooltip = tooltip });
                         return;
                     }
                 }
@@ -555,6 +555,7 @@ namespace JALVOTRO.UI
         public void Dispose()
         {
             OnDispose?.Invoke();
+            rasterizer_state?.Dispose();
         }
         #endregion
     }
@@ -788,7 +789,7 @@ namespace JALVOTRO.UI
             /// <summary>
             /// Natural ordering: a run of digits compares by value, so "item2" comes before
             /// "item10". Runs of equal value move on past the digits; if one string ends there, the
-            /// result is false.
+            /// shorter string is smaller.
             /// </summary>
             public static bool Smaller(string a, string b)
             {
@@ -808,7 +809,7 @@ namespace JALVOTRO.UI
                         }
                         if (i == end)
                         {
-                            return false;
+                            return a.Length < b.Length;
                         }
                     }
                     if (a[i] != b[i])
@@ -816,7 +817,8 @@ namespace JALVOTRO.UI
                         return a[i] < b[i];
                     }
                 }
-                return false;
+                // One string is the start of the other, so the shorter one is smaller.
+                return a.Length < b.Length;
             }
 
             private static int CompareNumbers(string a, string b, int pos)

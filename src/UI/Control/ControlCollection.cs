@@ -138,9 +138,9 @@ namespace JALVOTRO.UI.Control
             {
                 // Children whose draw rectangle misses the parent's rectangle are skipped. The
                 // cull rectangle is measured in the parent's space, so this control's own location
-                // is taken back off the offset.
-                DrawCulled(layer, this.opacity * opacity, offset,
-                    Parent.GetRectangle().GetDrawRectangle(offset - rectangle.global.Location));
+                // and the parent's are taken back off the offset.
+                DrawCulled(layer, opacity, offset,
+                    Parent.GetRectangle().GetDrawRectangle(offset - rectangle.global.Location - Parent.GetRectangle().global.Location));
             }
             else
             {
@@ -271,12 +271,12 @@ namespace JALVOTRO.UI.Control
                 {
                     b = true;
                     // Items after the removed one shift down by one. Example: removing index 1 of
-                    // [A,B,C] leaves [A,C], and the cursor moves back if it was past index 1.
+                    // [A,B,C] leaves [A,C], and the cursor moves back if it was at or past index 1.
                     Items[i] = null;
                     for (int j = i; j < Count - 1; j++)
                         Items[j] = Items[j + 1];
                     Count--;
-                    if (i < c)
+                    if (i <= c)
                         c--;
 
                     break;
@@ -302,6 +302,8 @@ namespace JALVOTRO.UI.Control
             for (int i = a_id; i < b_id; i++)
                 Items[i] = Items[i + 1];
             Items[b_id] = a;
+            if (c >= a_id && c <= b_id)
+                c--;
         }
         public virtual void MoveToTop(Control.IControl item)
         {
@@ -342,7 +344,7 @@ namespace JALVOTRO.UI.Control
             for (int a = id; a > 0; a--)
                 Items[a] = Items[a - 1];
             Items[0] = item;
-            if (c <= id)
+            if (c < id)
                 c++;
         }
         public virtual void Clear()

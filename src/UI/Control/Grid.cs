@@ -48,10 +48,10 @@ namespace JALVOTRO.UI.Control
         public void CalculateSizeFromParts()
         {
             float x = 0, y = 0;
-            for (int i = 0; i < columns.Length; i++)
+            for (int i = 0; i < Columns_count; i++)
                 if (columns[i].size_type == SizeType.Pixels)
                     x += columns[i].val;
-            for (int i = 0; i < rows.Length; i++)
+            for (int i = 0; i < Rows_count; i++)
                 if (rows[i].size_type == SizeType.Pixels)
                     y += rows[i].val;
 
@@ -215,7 +215,7 @@ namespace JALVOTRO.UI.Control
                     for (int j = i; j < Items_count - 1; j++)
                         items[j] = items[j + 1];
                     Items_count--;
-                    if (i < c)
+                    if (i <= c)
                         c--;
                     break;
                 }
@@ -293,9 +293,9 @@ namespace JALVOTRO.UI.Control
             for (int a = id; a > 0; a--)
                 items[a] = items[a - 1];
             items[0] = t;
-            // Shifts the cursor when the moved item was at or after the cursor; items before id
-            // move up one slot.
-            if (c <= id)
+            // Shifts the cursor when it was before the moved item; items before id move up one
+            // slot.
+            if (c < id)
                 c++;
         }
         internal override void Update()
@@ -497,10 +497,11 @@ namespace JALVOTRO.UI.Control
         void DrawCulled(DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer, float opacity, Vector2 offset, VectorRectangle cull)
         {
             // DrawCulled adds this grid's location itself, unlike the other draw path, which does
-            // it in Draw.
-            offset += rectangle.global.Location;
+            // it in Draw; an absolute grid's offset already holds it.
+            if (!rectangle.absolute_position)
+                offset += rectangle.global.Location;
             for (int i = 0; i < Items_count; i++)
-                if (items[i].control.GetRectangle().GetDrawRectangle(offset).Intersects(cull))
+                if (items[i].control.GetRectangle().GetDrawRectangle(offset + items[i].location).Intersects(cull))
                     items[i].control.Draw(layer, this.opacity * opacity, offset + items[i].location);
         }
         internal override void AttachUI(UIHandler ui)

@@ -142,11 +142,12 @@ namespace JALVOTRO.UI.Control
         {
             if (animation == null) { return; }
             // Unlike a natural finish in Update, this forces the final state first, then fires the
-            // end event, then applies any pending size change.
+            // end event, then applies any pending size change. The animation is cleared before the
+            // event, so a handler may start the next one.
             animation.Finish(this, null);
+            animation = null;
             OnAnimationEnd.Invoke();
             TryUpdateSize();
-            animation = null;
         }
 
         public virtual void OverrideRectangle(ContentRectangle rectangle)

@@ -125,8 +125,8 @@ namespace JALVOTRO.UI.Control
 
                     if (offset_x + size.X > Size.X)
                     {
-                        font.DrawLimitedString(layer, text.AsSpan(current_line_size, i - current_line_size - 1), location, color * opacity * this.opacity, desired_width, rectangle.global.zoom, true, true);
-                        current_line_size = i - 1;
+                        font.DrawLimitedString(layer, text.AsSpan(current_line_size, i - current_line_size), location, color * opacity * this.opacity, desired_width, rectangle.global.zoom, true, true);
+                        current_line_size = i;
                         location.Y += line_size.Y;
                         offset_x = 0;
                         // Lines starting below the rectangle are not drawn.

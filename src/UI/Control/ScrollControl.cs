@@ -292,17 +292,17 @@ namespace JALVOTRO.UI.Control
 
         /// <summary>
         /// Offsets lie in [-max, 0], so -offset/max is in 0..1 and scales the bar across the free
-        /// track. When max is 0 the division does not give a finite value.
+        /// track. When max is 0 the bar stays at the start.
         /// </summary>
         private void UpdateSliderLocation()
         {
             if (direction == Direction.Vertical)
             {
-                slider.Location_local = new(0, GetScrollSize().Y * (-offset.Vector.Y / max_offset.Vector.Y));
+                slider.Location_local = new(0, max_offset.Vector.Y == 0 ? 0 : GetScrollSize().Y * (-offset.Vector.Y / max_offset.Vector.Y));
                 return;
             }
 
-            slider.Location_local = new(GetScrollSize().X * (-offset.Vector.X / max_offset.Vector.X), 0);
+            slider.Location_local = new(max_offset.Vector.X == 0 ? 0 : GetScrollSize().X * (-offset.Vector.X / max_offset.Vector.X), 0);
         }
 
         private static Vector2 GetMax(Vector2 a, Vector2 b)

@@ -243,6 +243,7 @@ namespace JALVOTRO.UI.Control
             if (control == content)
             {
                 grid.RemoveItem(control);
+                content = null;
                 OnContentUnset.Invoke();
             }
         }

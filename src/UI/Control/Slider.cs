@@ -34,12 +34,11 @@ namespace JALVOTRO.UI.Control
             set
             {
                 // Clamped to [min, max] before snapping. For example, with steps 4, 0.6 becomes
-                // (int)(2.9) / 4 = 0.5. Snapping uses the raw value, not (value - min), so with a
-                // nonzero min a snapped result can fall outside the range.
+                // (int)(2.9) / 4 = 0.5. Steps count from min, and a step past max gives max.
                 float new_value = value < max ? (value > min ? value : min) : max;
 
                 if (steps > 0)
-                    new_value = (int)(new_value * steps + 0.5f) / steps;
+                    new_value = Math.Min(min + (int)((new_value - min) * steps + 0.5f) / steps, max);
 
                 if (val == new_value)
                     return;

@@ -106,7 +106,10 @@ namespace JALVOTRO.UI.Control
         /// </summary>
         private void DrawCulled(DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer, float opacity, Vector2 offset, VectorRectangle cull)
         {
-            offset += rectangle.@global.Location;
+            // An absolute stack's offset already holds its location.
+            if (!rectangle.absolute_position)
+                offset += rectangle.@global.Location;
+            Vector2 start = offset;
 
             int first = 0;
             bool flag = false;
@@ -148,9 +151,13 @@ namespace JALVOTRO.UI.Control
                 }
             }
 
-            // A negative first means the cull area lies entirely before the stack.
+            // A negative first means the cull area begins before the stack, so drawing starts at
+            // the first child.
             if (first < 0)
-                return;
+            {
+                first = 0;
+                offset = start;
+            }
 
             for (int i = first; i < Count; i++)
             {

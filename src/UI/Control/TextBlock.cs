@@ -215,15 +215,22 @@ namespace JALVOTRO.UI.Control
             else if (Ui.input_key.GetKey(Keys.V, KeyState.Pressed))
             {
                 // paste 
-                if (selection_position != -1)
-                    RemoveSelection();
-
                 string clip_text = "";
                 // Characters the input cannot type are dropped before insertion.
-                clip_text = ValidateText(Clipboard.GetText(TextDataFormat.UnicodeText));
+                try
+                {
+                    clip_text = ValidateText(Clipboard.GetText(TextDataFormat.UnicodeText));
+                }
+                catch
+                {
+                    return false;
+                }
 
                 if (clip_text.Length == 0)
                     return false;
+
+                if (selection_position != -1)
+                    RemoveSelection();
 
                 // Pasted text is cut to the room left, e.g. limit 100, text 95, clip 10: only the
                 // first 5 clip characters are inserted.
@@ -453,9 +460,9 @@ namespace JALVOTRO.UI.Control
             if (Ui.input_key.GetRepeatKey(Keys.Delete, 30) && last_action > 0.05f)
             {
                 last_action = 0;
-                // Delete does nothing at the end of the text, even with a selection, though the
-                // key still counts as handled.
-                if (blinker_position < text.Length)
+                // Delete removes a selection; without one it does nothing at the end of the text,
+                // though the key still counts as handled.
+                if (blinker_position < text.Length || selection_position != -1)
                     if (selection_position != -1)
                     {
                         RemoveSelection();
@@ -483,8 +490,8 @@ namespace JALVOTRO.UI.Control
             else if (Ui.input_key.GetRepeatKey(Keys.Back, 30) && last_action > 0.05f)
             {
                 last_action = 0;
-                // Backspace does nothing at position 0, even with a selection.
-                if (blinker_position > 0)
+                // Backspace removes a selection; without one it does nothing at position 0.
+                if (blinker_position > 0 || selection_position != -1)
                     if (selection_position != -1)
                     {
                         RemoveSelection();
