@@ -1,5 +1,5 @@
 // Stands in for the maker's STVisual.Image library (not published). Written from its callers in
-// src/ (Drawing/FreeType/FreeFont.2.cs), only the members they use.
+// src/ (Drawing/FreeType/FreeFontSystem.cs), only the members they use.
 using SixLabors.ImageSharp.PixelFormats;
 
 namespace STVisual.Image

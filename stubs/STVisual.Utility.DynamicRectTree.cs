@@ -1,5 +1,5 @@
 // Stands in for DynamicRectTree of the maker's STVisual.Utility library (not published). Written
-// from its caller in src/ (Drawing/FreeType/FreeFont.2.cs), only the members it uses.
+// from its caller in src/ (Drawing/FreeType/FreeFontSystem.cs), only the members it uses.
 using STVisual.Image;
 
 namespace STVisual.Utility
