@@ -89,72 +89,72 @@ namespace JALVOTRO.Engine
 			System.Reflection.BindingFlags bindingFlags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
 			// Reads a non public field of GraphicsDevice through reflection; if the field is
 			// absent the list is null and the loop throws.
-			List<WeakReference> objArray = (List<WeakReference>)(typeof(GraphicsDevice).GetField("_resources", bindingFlags)?.GetValue(device));
-			long num = 0L;
+			List<WeakReference> resources = (List<WeakReference>)(typeof(GraphicsDevice).GetField("_resources", bindingFlags)?.GetValue(device));
+			long vram = 0L;
 
-			for (int performanceTotalVram = 0; performanceTotalVram < objArray.Count; performanceTotalVram++)
+			for (int i = 0; i < resources.Count; i++)
 			{
 				// Only live resources count; states and effects are skipped because they hold no
 				// sized buffers here.
-				if (objArray[performanceTotalVram].IsAlive)
+				if (resources[i].IsAlive)
 				{
-					if (!(objArray[performanceTotalVram].Target is SamplerState))
+					if (!(resources[i].Target is SamplerState))
 					{
-						if (!(objArray[performanceTotalVram].Target is BlendState))
+						if (!(resources[i].Target is BlendState))
 						{
-							if (!(objArray[performanceTotalVram].Target is DepthStencilState))
+							if (!(resources[i].Target is DepthStencilState))
 							{
-								if (!(objArray[performanceTotalVram].Target is RasterizerState))
+								if (!(resources[i].Target is RasterizerState))
 								{
-									if (!(objArray[performanceTotalVram].Target is Effect))
+									if (!(resources[i].Target is Effect))
 									{
-										RenderTarget2D target = objArray[performanceTotalVram].Target as RenderTarget2D;
+										RenderTarget2D target = resources[i].Target as RenderTarget2D;
 										if (target != null)
 										{
-											num = num + GetVram(target.Width, target.Height, target.Format);
+											vram = vram + GetVram(target.Width, target.Height, target.Format);
 											// The depth buffer is added on top of the colour
 											// surface, for example 1920 by 1080 with
 											// Depth24Stencil8 adds 8,294,400 bytes.
 											if (target.DepthStencilFormat == DepthFormat.Depth24Stencil8)
 											{
-												num = num + (long)(target.Width * target.Height * 4);
+												vram = vram + target.Width * target.Height * 4;
 											}
 											else if (target.DepthStencilFormat == DepthFormat.Depth24)
 											{
-												num = num + (long)(target.Width * target.Height * 3);
+												vram = vram + target.Width * target.Height * 3;
 											}
 											else if (target.DepthStencilFormat == DepthFormat.Depth16)
 											{
-												num = num + (long)(target.Width * target.Height * 2);
+												vram = vram + target.Width * target.Height * 2;
 											}
 										}
 										else
 										{
-											Texture2D texture2D = objArray[performanceTotalVram].Target as Texture2D;
+											Texture2D texture2D = resources[i].Target as Texture2D;
 											if (texture2D != null)
 											{
-												num += GetVram(texture2D.Width, texture2D.Height, texture2D.Format);
+												vram += GetVram(texture2D.Width, texture2D.Height, texture2D.Format);
 											}
-											else if (!(objArray[performanceTotalVram].Target is Texture))
+											else if (!(resources[i].Target is Texture))
 											{
-												IndexBuffer indexBuffer = objArray[performanceTotalVram].Target as IndexBuffer;
+												IndexBuffer indexBuffer = resources[i].Target as IndexBuffer;
 												if (indexBuffer != null)
 												{
 													if (indexBuffer.IndexElementSize == IndexElementSize.SixteenBits)
 													{
-														num += (long)(indexBuffer.IndexCount * 2);
+														vram += indexBuffer.IndexCount * 2;
 													}
 													else
 													{
-														num += (long)(indexBuffer.IndexCount * 4);
+														vram += indexBuffer.IndexCount * 4;
 													}
 												}
 												else
 												{
-													VertexBuffer vertexBuffer = objArray[performanceTotalVram].Target as VertexBuffer;
+													VertexBuffer vertexBuffer = resources[i].Target as VertexBuffer;
 													if (vertexBuffer != null)
 													{
-														num += (long)(vertexBuffer.VertexCount * vertexBuffer.VertexDeclaration.VertexStride);
+														vram += vertexBuffer.VertexCount * vertexBuffer.VertexDeclaration.VertexStride;
 													}
 												}
 											}
@@ -166,7 +166,7 @@ namespace JALVOTRO.Engine
 					}
 				}
 			}
-			return num;
+			return vram;
 		}
 
 		/// <summary>

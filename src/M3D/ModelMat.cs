@@ -73,7 +73,7 @@ namespace JALVOTRO.M3D
             // the model
             EffectPassUtility.ApplyNew(shader.CurrentTechnique.Passes[0]);
             // Three indices per triangle, e.g. 36 indices draw 12 triangles.
-            device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, (int)index_buffer.IndexCount / 3);
+            device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, index_buffer.IndexCount / 3);
         }
 
         /// <summary>
@@ -95,7 +95,7 @@ namespace JALVOTRO.M3D
 
             // the model
             EffectPassUtility.ApplyNew(shader.CurrentTechnique.Passes[0]);
-            device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, (int)index_buffer.IndexCount / 3);
+            device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, index_buffer.IndexCount / 3);
         }
 
         /// <summary>
@@ -137,12 +137,12 @@ namespace JALVOTRO.M3D
             vertex_buffer = new(device, VertexPositionNormalTexture.VertexDeclaration, Model.Vertices.Length, BufferUsage.WriteOnly);
 
             // write into vertex buffer
-            VertexPositionNormalTexture[] t = new VertexPositionNormalTexture[Model.Vertices.Length];
-            for (int i = 0; i < t.Length; i++)
+            VertexPositionNormalTexture[] vertices = new VertexPositionNormalTexture[Model.Vertices.Length];
+            for (int i = 0; i < vertices.Length; i++)
             {
-                t[i] = new VertexPositionNormalTexture(Model.Vertices[i], Model.Normals[i], Model.Textcoords[i]);
+                vertices[i] = new VertexPositionNormalTexture(Model.Vertices[i], Model.Normals[i], Model.Textcoords[i]);
             }
-            vertex_buffer.SetData(t);
+            vertex_buffer.SetData(vertices);
         }
 
         /// <summary>

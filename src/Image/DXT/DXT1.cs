@@ -101,16 +101,16 @@ namespace JALVOTRO.Image.DXT
         public Color[] GetPixels()
         {
             var result = new Color[this.Width * this.Height];
-            int width = this.Width / 4;
-            int height = this.Height / 4;
+            int block_width = this.Width / 4;
+            int block_height = this.Height / 4;
 
-            for (int x_block = 0; x_block < width; x_block++)
+            for (int x_block = 0; x_block < block_width; x_block++)
             {
-                for (int y_block = 0; y_block < height; y_block++)
+                for (int y_block = 0; y_block < block_height; y_block++)
                 {
                     // Blocks are stored row by row, 8 bytes each; after the two endpoints are
                     // read, offset points at the first index byte.
-                    int offset = (x_block + (y_block * width)) * 8;
+                    int offset = (x_block + (y_block * block_width)) * 8;
 
                     RGB565 color_a = new RGB565((ushort)(this.Data[offset++] + (this.Data[offset++] << 8)));
                     RGB565 color_b = new RGB565((ushort)(this.Data[offset++] + (this.Data[offset++] << 8)));

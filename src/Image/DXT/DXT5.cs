@@ -178,22 +178,22 @@ namespace JALVOTRO.Image.DXT
         public Color[] GetPixels()
         {
             var result = new Color[this.Width * this.Height];
-            int width = this.Width / 4;
-            int height = this.Height / 4;
+            int block_width = this.Width / 4;
+            int block_height = this.Height / 4;
 
-            for (int x_block = 0; x_block < width; x_block++)
+            for (int x_block = 0; x_block < block_width; x_block++)
             {
-                for (int y_block = 0; y_block < height; y_block++)
+                for (int y_block = 0; y_block < block_height; y_block++)
                 {
                     // Each block is 16 bytes: bytes 0-1 hold the alpha endpoints, 2-7 the 48 alpha
                     // index bits, and 8-15 the colour block.
-                    int offset = (x_block + (y_block * width)) * 16;
+                    int offset = (x_block + (y_block * block_width)) * 16;
 
                     byte a0 = this.Data[offset++];
                     byte a1 = this.Data[offset++];
                     // The 6 index bytes are assembled little-endian into a 48-bit value; pixel i
                     // uses bits 3i to 3i+2.
-                    long extra =
+                    long alpha_indices =
                         (Data[offset++]) +
                         ((long)Data[offset++] << 8) +
                         ((long)Data[offset++] << 16) +
@@ -229,7 +229,7 @@ namespace JALVOTRO.Image.DXT
                         }
 
                         
-                        value = (byte)((extra >> (i * 3)) & 7);
+                        value = (byte)((alpha_indices >> (i * 3)) & 7);
                         switch(value)
                         {
                             case 0:

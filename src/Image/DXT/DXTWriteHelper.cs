@@ -20,7 +20,7 @@ namespace JALVOTRO.Image.DXT
         
         private readonly byte[] dxt_data;
         private readonly int dxt_width;
-        private readonly int dxt_byte_width;
+        private readonly int dxt_block_width;
         private readonly Point dxt_write_point;
 
         private int offset;
@@ -49,22 +49,21 @@ namespace JALVOTRO.Image.DXT
 
             this.dxt_data = dxt_data;
             this.dxt_width = dxt_width;
-            // dxt_byte_width counts blocks per row, not bytes.
-            this.dxt_byte_width = dxt_width / 4;
+            this.dxt_block_width = dxt_width / 4;
         }
 
         public void GetOffsetDXT1(int x, int y)
         {
             // Moves offset to the start of block (x, y) relative to the destination and remembers
             // the block, so the readers and fillers can find its source pixels.
-            this.offset = (x + dxt_write_point.X + ((y + dxt_write_point.Y) * this.dxt_byte_width)) * 8;
+            this.offset = (x + dxt_write_point.X + ((y + dxt_write_point.Y) * this.dxt_block_width)) * 8;
             this.block_x = x;
             this.block_y = y;
         }
 
         public void GetOffsetDXT5(int x, int y)
         {
-            this.offset = (x + dxt_write_point.X + ((y + dxt_write_point.Y) * this.dxt_byte_width)) * 16;
+            this.offset = (x + dxt_write_point.X + ((y + dxt_write_point.Y) * this.dxt_block_width)) * 16;
             this.block_x = x;
             this.block_y = y;
         }
@@ -92,9 +91,7 @@ namespace JALVOTRO.Image.DXT
                     // assumed to lie inside the source.
                     if(x < this.src_rect.Right && y < this.src_rect.Bottom)
                     {
-                        var offset = x + (y * this.src_width);
-
-                        var val = this.src_data[offset];
+                        var val = this.src_data[x + (y * this.src_width)];
                         r_high = r_high < val.R ? val.R : r_high;
                         g_high = g_high < val.G ? val.G : g_high;
                         b_high = b_high < val.B ? val.B : b_high;
@@ -132,9 +129,7 @@ namespace JALVOTRO.Image.DXT
 
                     if (x < this.src_rect.Right && y < this.src_rect.Bottom)
                     {
-                        var offset = x + (y * this.src_width);
-
-                        var val = this.src_data[offset];
+                        var val = this.src_data[x + (y * this.src_width)];
                         
                         r_high = r_high < val.R ? val.R : r_high;
                         g_high = g_high < val.G ? val.G : g_high;
@@ -194,9 +189,7 @@ namespace JALVOTRO.Image.DXT
 
                     if (x < this.src_rect.Right && y < this.src_rect.Bottom)
                     {
-                        var offset = x + (y * this.src_width);
-
-                        var val = this.src_data[offset];
+                        var val = this.src_data[x + (y * this.src_width)];
 
                         r_high = r_high < val.R ? val.R : r_high;
                         g_high = g_high < val.G ? val.G : g_high;
