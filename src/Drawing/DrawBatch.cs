@@ -55,7 +55,7 @@ namespace JALVOTRO.Drawing
 		/// Free sprite slots before this batch overflows the shared buffers. Example: 40 vertices
 		/// added gives 10922 - 10 = 10912.
 		/// </summary>
-		public int Space_left => (int)DrawBatch<T, D>.indices.Length/6 - vertices.Count / 4;
+		public int Space_left => DrawBatch<T, D>.indices.Length/6 - vertices.Count / 4;
 
 		/// <summary>
 		/// The index array and buffers are static per &lt;T, D&gt; pair, so only the first instance

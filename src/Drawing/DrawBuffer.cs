@@ -45,7 +45,7 @@ namespace JALVOTRO.Drawing
 
 				DrawBatch<T, D>.PrepareDraw();
 
-				var index_pos = 0;
+				var vertex_pos = 0;
 				int on_new_batch_pos = 0;
 				// The callback lists are in ascending vertex-position order, so one pass with a
 				// cursor for each list is enough.
@@ -55,7 +55,7 @@ namespace JALVOTRO.Drawing
 					var item = batches[i];
 					int vert_length = item.vertices.Count;
 
-					while (on_new_batch.Count > on_new_batch_pos && on_new_batch[on_new_batch_pos].Item2 == index_pos)
+					while (on_new_batch.Count > on_new_batch_pos && on_new_batch[on_new_batch_pos].Item2 == vertex_pos)
 					{
 						on_new_batch[on_new_batch_pos].Item1.Invoke(item.texture);
 						on_new_batch_pos++;
@@ -64,11 +64,11 @@ namespace JALVOTRO.Drawing
 					item.texture.Apply(DrawBatch<T, D>.device);
 					// The start index is the batch's quad offset times 6. Example: vertex 40 gives
 					// 10 quads, so the start index is 60.
-					DrawBatch<T, D>.device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, index_pos / 4 * 6, vert_length / 2);
+					DrawBatch<T, D>.device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, vertex_pos / 4 * 6, vert_length / 2);
 
-					index_pos += vert_length;
+					vertex_pos += vert_length;
 
-					while (on_draw_end.Count > on_draw_end_pos && on_draw_end[on_draw_end_pos].Item2 == index_pos)
+					while (on_draw_end.Count > on_draw_end_pos && on_draw_end[on_draw_end_pos].Item2 == vertex_pos)
 					{
 						on_draw_end[on_draw_end_pos].Item1.Invoke();
 						on_draw_end_pos++;

@@ -48,9 +48,9 @@ namespace JALVOTRO.Drawing
         /// </summary>
         public DrawSpriteSettings<T, D> GetNext()
         {
-            var a = items.GetNext();
-            a.buffer = 0;
-            return a;
+            var entry = items.GetNext();
+            entry.buffer = 0;
+            return entry;
         }
 
         public void Merge(DrawSpriteCollection<T,D> collection)

@@ -15,7 +15,7 @@ namespace JALVOTRO.Drawing
         /// Only valid when the wrapped texture really is a RenderTarget2D; otherwise the cast
         /// throws.
         /// </summary>
-        public RenderTarget2D Render_target => (RenderTarget2D)(object)Texture;
+        public RenderTarget2D Render_target => (RenderTarget2D)Texture;
 
         public DrawTexture(TextureData texture)
         {

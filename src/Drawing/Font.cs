@@ -98,9 +98,9 @@ namespace JALVOTRO.Drawing
 
             for (int i = 0; i < text.Length; i++)
             {
-                var a = text[i];
-                if (a == '\r') continue;
-                if (a == '\n')
+                var character = text[i];
+                if (character == '\r') continue;
+                if (character == '\n')
                 {
                     current.X = 0;
                     current.Y += Line_spacing * scale;
@@ -109,7 +109,7 @@ namespace JALVOTRO.Drawing
                 }
                 // GetMarkup moves i past the tag. A colour tag stays in effect for the rest of the
                 // string; an unknown tag restores i so the '<' is drawn as an ordinary character.
-                if (a == '<' && markup)
+                if (character == '<' && markup)
                 {
                     var start = i;
                     var markup_code = FreeFontSystem.GetMarkup(text, ref i);
@@ -132,7 +132,7 @@ namespace JALVOTRO.Drawing
                     }
                 }
 
-                var glyph = this[a];
+                var glyph = this[character];
 
                 if (first_character)
                 {
@@ -208,16 +208,16 @@ namespace JALVOTRO.Drawing
 
             for (int i = 0; i < text.Length; i++)
             {
-                var a = text[i];
-                if (a == '\r') continue;
-                if (a == '\n')
+                var character = text[i];
+                if (character == '\r') continue;
+                if (character == '\n')
                 {
                     current.X = 0;
                     current.Y += Line_spacing * scale;
                     first_character = true;
                     continue;
                 }
-                if (a == '<' && markup)
+                if (character == '<' && markup)
                 {
                     var start = i;
                     var markup_code = FreeFontSystem.GetMarkup(text, ref i);
@@ -241,7 +241,7 @@ namespace JALVOTRO.Drawing
                 }
 
                 // Cut line
-                if (FreeFontSystem.CanSplitAfter(a))
+                if (FreeFontSystem.CanSplitAfter(character))
                     apply_separation_rule = true;
                 else if (apply_separation_rule)
                 {
@@ -256,7 +256,7 @@ namespace JALVOTRO.Drawing
                     }
                 }
 
-                var glyph = this[a];
+                var glyph = this[character];
 
                 if (first_character)
                 {
@@ -316,9 +316,9 @@ namespace JALVOTRO.Drawing
 
             for (int i = 0; i < text.Length; i++)
             {
-                var a = text[i];
-                if (a == '\r') continue;
-                if (a == '\n')
+                var character = text[i];
+                if (character == '\r') continue;
+                if (character == '\n')
                 {
                     current.X = 0;
                     current.Y += Line_spacing * scale;
@@ -326,7 +326,7 @@ namespace JALVOTRO.Drawing
                     size.Y = Max(size.Y, current.Y);
                     continue;
                 }
-                if (a == '<' && markup)
+                if (character == '<' && markup)
                 {
                     var start = i;
                     var markup_code = FreeFontSystem.GetMarkup(text, ref i);
@@ -343,7 +343,7 @@ namespace JALVOTRO.Drawing
                         continue;
                     i = start;
                 }
-                var glyph = this[a];
+                var glyph = this[character];
                 if (first_in_line)
                 {
                     current.X = Max(0, glyph.LeftSideBearing * scale);
@@ -375,9 +375,9 @@ namespace JALVOTRO.Drawing
 
             for (int i = 0; i < text.Length; i++)
             {
-                var a = text[i];
-                if (a == '\r') continue;
-                if (a == '\n')
+                var character = text[i];
+                if (character == '\r') continue;
+                if (character == '\n')
                 {
                     current.X = 0;
                     current.Y += Line_spacing * scale;
@@ -385,7 +385,7 @@ namespace JALVOTRO.Drawing
                     size.Y = Max(size.Y, current.Y);
                     continue;
                 }
-                if (a == '<' && markup)
+                if (character == '<' && markup)
                 {
                     var start = i;
                     var markup_code = FreeFontSystem.GetMarkup(text, ref i);
@@ -403,7 +403,7 @@ namespace JALVOTRO.Drawing
                 }
 
                 // Cut line
-                if (FreeFontSystem.CanSplitAfter(a))
+                if (FreeFontSystem.CanSplitAfter(character))
                     apply_separation_rule = true;
                 else if (apply_separation_rule)
                 {
@@ -417,7 +417,7 @@ namespace JALVOTRO.Drawing
                     }
                 }
 
-                var glyph = this[a];
+                var glyph = this[character];
                 if (first_in_line)
                 {
                     current.X = Max(0, glyph.LeftSideBearing * scale);
@@ -442,10 +442,10 @@ namespace JALVOTRO.Drawing
             x = (int)x;
             while (id < text.Length)
             {
-                var a = text[id];
-                if (a == '\r') { id++; continue; }
-                if (a == '\n' || a == ' ') break;
-                if (a == '<' && markup)
+                var character = text[id];
+                if (character == '\r') { id++; continue; }
+                if (character == '\n' || character == ' ') break;
+                if (character == '<' && markup)
                 {
                     var start = id;
                     // Parses on a copy of the index, so the tag is only used to find where the
@@ -454,7 +454,7 @@ namespace JALVOTRO.Drawing
                     if (markup_code.Code_type != MarkupCode.Type.None)
                         break;
                 }
-                var glyph = this[a];
+                var glyph = this[character];
 
                 x += (Spacing + glyph.LeftSideBearing) * scale;
                 x += (glyph.Width + glyph.RightSideBearing) * scale;
@@ -494,10 +494,10 @@ namespace JALVOTRO.Drawing
         {
             get
             {
-                var l = (int)letter;
+                var code = (int)letter;
                 for (int i = 0; i < regions.Length; i++)
                 {
-                    if (l >= regions[i].Region_start && l <= regions[i].Region_end)
+                    if (code >= regions[i].Region_start && code <= regions[i].Region_end)
                     {
                         return regions[i][letter];
                     }
@@ -524,18 +524,18 @@ namespace JALVOTRO.Drawing
                 QuickSort.Sort(glyphs, 0, glyphs.Length - 1, Smaller);
                 var regions = new List<GlyphRegion>();
                 var glyph_list = new List<SpriteFont.Glyph>();
-                int region_start = glyphs[0].Character;
+                int next_code = glyphs[0].Character;
                 for (int i = 0; i < glyphs.Length; i++)
                 {
-                    // region_start holds the next code expected in the current run; a gap in the
+                    // next_code holds the next code expected in the current run; a gap in the
                     // codes closes the run. Example: 'a','b','d' gives the runs a-b and d.
-                    if (region_start != glyphs[i].Character)
+                    if (next_code != glyphs[i].Character)
                     {
                         regions.Add(new GlyphRegion(glyph_list.ToArray()));
                         glyph_list.Clear();
                     }
                     glyph_list.Add(glyphs[i]);
-                    region_start = glyphs[i].Character + 1;
+                    next_code = glyphs[i].Character + 1;
                 }
                 regions.Add(new GlyphRegion(glyph_list.ToArray()));
                 return regions.ToArray();
@@ -556,11 +556,11 @@ namespace JALVOTRO.Drawing
             {
                 get
                 {
-                    var l = (int)letter;
-                    l -= Region_start;
+                    var index = (int)letter;
+                    index -= Region_start;
                     // Does no bounds check; callers must first check the character is in
                     // Region_start to Region_end.
-                    return Glyphs[l];
+                    return Glyphs[index];
                 }
             }
         }

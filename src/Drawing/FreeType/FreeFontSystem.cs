@@ -318,7 +318,7 @@ namespace JALVOTRO.Drawing.FreeType {
 			position += offset * scale;
 			Vector2 cursor = Vector2.Zero;
 			bool new_line = not_trimmed;
-			bool include = false;
+			bool apply_separation_rule = false;
 			// The limit is scaled together with the glyph advances, so it is expressed in unscaled
 			// units. The cast truncates toward zero.
 			width = (int)(scale * width);
@@ -369,13 +369,14 @@ namespace JALVOTRO.Drawing.FreeType {
 					}
 				}
 
-				// A split point sets include, and the first non-split character after it triggers
-				// the check on whether the following word fits. Characters after the first one of
-				// a word never re-check, so a single word longer than the width is not broken.
+				// A split point sets apply_separation_rule, and the first non-split character after
+				// it triggers the check on whether the following word fits. Characters after the
+				// first one of a word never re-check, so a single word longer than the width is not
+				// broken.
 				if(CanSplitAfter(character))
-					include = true;
-				else if(include) {
-					include = false;
+					apply_separation_rule = true;
+				else if(apply_separation_rule) {
+					apply_separation_rule = false;
 
 					if(!WordFits(text, width, pos, cursor.X, scale, markup)) {
 						cursor.X = 0;
@@ -501,7 +502,7 @@ namespace JALVOTRO.Drawing.FreeType {
 			Vector2 size = Vector2.Zero;
 			Vector2 cursor = Vector2.Zero;
 			bool new_line = not_trimmed;
-			bool include = false;
+			bool apply_separation_rule = false;
 			width = (int)(scale * width);
 
 			for(int pos = 0; pos < text.Length; pos++) {
@@ -542,9 +543,9 @@ namespace JALVOTRO.Drawing.FreeType {
 				}
 
 				if(CanSplitAfter(character))
-					include = true;
-				else if(include) {
-					include = false;
+					apply_separation_rule = true;
+				else if(apply_separation_rule) {
+					apply_separation_rule = false;
 
 					if(!WordFits(text, width, pos, cursor.X, scale, markup)) {
 						cursor.X = 0;
