@@ -90,11 +90,10 @@ namespace JALVOTRO.UI
 		{
 			// The copy shares the timeline array but gets its own progress, its own first keys and
 			// speed 1; loop is not copied.
-			Animation animation = new Animation
+			return new Animation
 			{
 				keyframes = keyframes
 			};
-			return animation;
 		}
 		/// <summary>
 		/// Sets the keyframes.
@@ -130,10 +129,10 @@ namespace JALVOTRO.UI
 			{
 				// Timelines are joined into a new array, so arrays already held by linked copies
 				// are left unchanged.
-				Timeline[] animations = new Timeline[keyframes.Length + animation.keyframes.Length];
-				keyframes.CopyTo(animations, 0);
-				animation.keyframes.CopyTo(animations, keyframes.Length);
-				keyframes = animations;
+				Timeline[] new_keyframes = new Timeline[keyframes.Length + animation.keyframes.Length];
+				keyframes.CopyTo(new_keyframes, 0);
+				animation.keyframes.CopyTo(new_keyframes, keyframes.Length);
+				keyframes = new_keyframes;
 			}
 		}
 		/// <summary>

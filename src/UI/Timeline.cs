@@ -61,9 +61,9 @@ namespace JALVOTRO.UI
 		{
 			if (count == keys.Length)
 			{
-				Keyframe[] key = new Keyframe[keys.Length * 2];
-				keys.CopyTo(key, 0);
-				keys = key;
+				Keyframe[] new_keys = new Keyframe[keys.Length * 2];
+				keys.CopyTo(new_keys, 0);
+				keys = new_keys;
 			}
 			total_seconds += seconds;
 			// Keys store the total time at their end. Example: adding 0.5 and then 1 gives times

@@ -192,9 +192,9 @@ namespace JALVOTRO.UI.Control
                 for (int i = Count - 1; i >= 0; i--)
                     if (items[i] is IControl ctrl)
                     {
-                        IControl? a = ctrl.GetCollision(location, global);
-                        if (a != null)
-                            return a;
+                        IControl? hit = ctrl.GetCollision(location, global);
+                        if (hit != null)
+                            return hit;
                     }
                 // When nothing inside is hit, mouse_pass decides whether the empty area belongs to
                 // this control or lets the point fall through to null.
@@ -264,12 +264,12 @@ namespace JALVOTRO.UI.Control
         }
         public virtual bool Remove(Control.IControl item)
         {
-            bool b = false;
+            bool removed = false;
             for (int i = 0; i < Count; i++)
             {
                 if (Items[i] == item)
                 {
-                    b = true;
+                    removed = true;
                     // Items after the removed one shift down by one. Example: removing index 1 of
                     // [A,B,C] leaves [A,C], and the cursor moves back if it was at or past index 1.
                     Items[i] = null;
@@ -282,14 +282,14 @@ namespace JALVOTRO.UI.Control
                     break;
                 }
             }
-            if (b)
+            if (removed)
             {
                 // The parent link is cleared before Close so the control does not try to remove
                 // itself from this list a second time.
                 item.Parent = null;
                 item.Close();
             }
-            return b;
+            return removed;
         }
         public virtual void MoveAbove(Control.IControl a, Control.IControl b)
         {

@@ -200,9 +200,9 @@ namespace JALVOTRO.UI.Control
                 location -= rectangle.global.Location;
                 if (content != null)
                 {
-                    IControl? a = content.GetCollision(location, global);
-                    if (a != null)
-                        return a;
+                    IControl? hit = content.GetCollision(location, global);
+                    if (hit != null)
+                        return hit;
                 }
                 if (!mouse_pass)
                     return this;

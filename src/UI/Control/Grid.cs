@@ -205,12 +205,12 @@ namespace JALVOTRO.UI.Control
         }
         public bool Remove(IControl item)
         {
-            bool b = false;
+            bool removed = false;
             for (int i = 0; i < Items_count; i++)
             {
                 if (items[i].control == item)
                 {
-                    b = true;
+                    removed = true;
                     items[i] = null;
                     for (int j = i; j < Items_count - 1; j++)
                         items[j] = items[j + 1];
@@ -220,13 +220,13 @@ namespace JALVOTRO.UI.Control
                     break;
                 }
             }
-            if (b)
+            if (removed)
             {
                 item.Parent = null;
                 item.Close();
                 OnItemRemove?.Invoke();
             }
-            return b;
+            return removed;
         }
         /// <summary>
         /// Clear does not raise OnItemRemove.
@@ -318,15 +318,13 @@ namespace JALVOTRO.UI.Control
             // before weights are shared out.
             GetAutoSizes(out float[] max_columns, out float[] max_rows);
             GetWeights(out float weight_columns, out float weight_rows);
-            float x = rectangle.global.width;
-            float y = rectangle.global.height;
 
-            float[] all_columns = GetSizes(max_columns, weight_columns, columns, Columns_count, x, rectangle.global.zoom);
-            float[] all_rows = GetSizes(max_rows, weight_rows, rows, Rows_count, y, rectangle.global.zoom);
+            float[] all_columns = GetSizes(max_columns, weight_columns, columns, Columns_count, rectangle.global.width, rectangle.global.zoom);
+            float[] all_rows = GetSizes(max_rows, weight_rows, rows, Rows_count, rectangle.global.height, rectangle.global.zoom);
 
             // This grid's rectangle is used as scratch space to give each child its cell. The real
             // rectangle is saved here and restored after the loop.
-            ContentRectangle t = rectangle;
+            ContentRectangle saved_rectangle = rectangle;
             for (int i = 0; i < Items_count; i++)
             {
                 rectangle.local.x = 0;
@@ -347,14 +345,14 @@ namespace JALVOTRO.UI.Control
                 for (int j = 0; j < items[i].row_span; j++)
                     rectangle.local.height += all_rows[items[i].row + j];
 
-                rectangle.OverrideSize(t, rectangle.local.x, rectangle.local.y, rectangle.local.width, rectangle.local.height);
+                rectangle.OverrideSize(saved_rectangle, rectangle.local.x, rectangle.local.y, rectangle.local.width, rectangle.local.height);
                 // Size updates are allowed only around this call, so the child sizes itself
                 // against the cell.
                 items[i].control.can_update_size = true;
                 items[i].control.UpdateSize();
                 items[i].control.can_update_size = false;
             }
-            rectangle = t;
+            rectangle = saved_rectangle;
             // A single Pixels or Auto row decides the grid's height; a single Weight row leaves
             // the height as given.
             if (Rows_count == 1 && rows[0].size_type != SizeType.Weight)
@@ -389,44 +387,44 @@ namespace JALVOTRO.UI.Control
         /// what is left by value / total. Any leftover space goes to the last part. Example: 300
         /// wide, one 100px column and weights 1 and 3 gives 100, 50, 150.
         /// </summary>
-        private static float[] GetSizes(float[] maxes, float total_weights, GridPart[] array, int array_count, float size_to_use, float zoom)
+        private static float[] GetSizes(float[] maxes, float total_weights, GridPart[] parts, int parts_count, float size_to_use, float zoom)
         {
-            float[] result = new float[array_count];
-            float x = size_to_use;
+            float[] result = new float[parts_count];
+            float space_left = size_to_use;
             //Static
-            for (int i = 0; i < array_count; i++)
-                if (array[i].size_type == SizeType.Pixels)
+            for (int i = 0; i < parts_count; i++)
+                if (parts[i].size_type == SizeType.Pixels)
                 {
-                    result[i] = array[i].val * zoom;
-                    x -= result[i];
+                    result[i] = parts[i].val * zoom;
+                    space_left -= result[i];
                 }
 
             //Automatic
-            for (int i = 0; i < array_count; i++)
-                if (array[i].size_type == SizeType.Auto)
+            for (int i = 0; i < parts_count; i++)
+                if (parts[i].size_type == SizeType.Auto)
                 {
                     result[i] = maxes[i];
-                    x -= result[i];
+                    space_left -= result[i];
                 }
 
             //Weighted
-            if (x > 0)
+            if (space_left > 0)
             {
-                float aa = x;
-                for (int i = 0; i < array_count; i++)
+                float weighted_space = space_left;
+                for (int i = 0; i < parts_count; i++)
                 {
-                    if (array[i].size_type == SizeType.Weight)
+                    if (parts[i].size_type == SizeType.Weight)
                     {
-                        result[i] = (aa / total_weights) * array[i].val;
-                        x -= result[i];
+                        result[i] = (weighted_space / total_weights) * parts[i].val;
+                        space_left -= result[i];
                     }
                 }
             }
 
             // When there are no weighted parts, the last part takes the leftover space so the
             // parts fill the whole size.
-            if (x > 0)
-                result[array_count - 1] += x;
+            if (space_left > 0)
+                result[parts_count - 1] += space_left;
             return result;
         }
         private void GetAutoSizes(out float[] max_columns, out float[] max_rows)
@@ -435,8 +433,8 @@ namespace JALVOTRO.UI.Control
             max_rows = new float[Rows_count];
             for (int i = 0; i < Items_count; i++)
             {
-                HorizontalAlignment a = items[i].control.horizontal_alignment;
-                VerticalAlignment c = items[i].control.vertical_alignment;
+                HorizontalAlignment horizontal = items[i].control.horizontal_alignment;
+                VerticalAlignment vertical = items[i].control.vertical_alignment;
                 // Alignment is forced to top-left while measuring so the measured size does not
                 // depend on alignment. It is restored afterwards, and the dirty flag is cleared so
                 // the child is not measured again.
@@ -445,8 +443,8 @@ namespace JALVOTRO.UI.Control
                 items[i].control.can_update_size = true;
                 items[i].control.UpdateSize();
                 items[i].control.can_update_size = false;
-                items[i].control.horizontal_alignment = a;
-                items[i].control.vertical_alignment = c;
+                items[i].control.horizontal_alignment = horizontal;
+                items[i].control.vertical_alignment = vertical;
                 items[i].control.dirty_size = false;
 
                 // A spanning child's size is split evenly across its cells. Example: 120 wide over
@@ -531,9 +529,9 @@ namespace JALVOTRO.UI.Control
                 // each child's cell.
                 for (int i = Items_count - 1; i >= 0; i--)
                 {
-                    IControl? a = items[i].control.GetCollision(location - items[i].location, global);
-                    if (a != null)
-                        return a;
+                    IControl? hit = items[i].control.GetCollision(location - items[i].location, global);
+                    if (hit != null)
+                        return hit;
                 }
                 if (!mouse_pass)
                     return this;

@@ -114,19 +114,19 @@ namespace JALVOTRO.UI.Control
             // words.
             if (split_letters)
             {
-                char[] line = new char[] { 'A' };
-                var line_size = font.MeasureLimitedString(line, desired_width, rectangle.global.zoom, true, true);
+                char[] sample = new char[] { 'A' };
+                var line_size = font.MeasureLimitedString(sample, desired_width, rectangle.global.zoom, true, true);
 
                 float offset_x = 0;
-                int current_line_size = 0;
+                int line_start = 0;
                 for (int i = 0; i < text.Length; i++)
                 {
-                    var size = font.MeasureLimitedString(line, desired_width, rectangle.global.zoom, true, true);
+                    var size = font.MeasureLimitedString(sample, desired_width, rectangle.global.zoom, true, true);
 
                     if (offset_x + size.X > Size.X)
                     {
-                        font.DrawLimitedString(layer, text.AsSpan(current_line_size, i - current_line_size), location, color * opacity * this.opacity, desired_width, rectangle.global.zoom, true, true);
-                        current_line_size = i;
+                        font.DrawLimitedString(layer, text.AsSpan(line_start, i - line_start), location, color * opacity * this.opacity, desired_width, rectangle.global.zoom, true, true);
+                        line_start = i;
                         location.Y += line_size.Y;
                         offset_x = 0;
                         // Lines starting below the rectangle are not drawn.
@@ -135,7 +135,7 @@ namespace JALVOTRO.UI.Control
 
                     offset_x += size.X;
                 }
-                font.DrawLimitedString(layer, text.AsSpan(current_line_size), location, color * opacity * this.opacity, desired_width, rectangle.global.zoom, true, true);
+                font.DrawLimitedString(layer, text.AsSpan(line_start), location, color * opacity * this.opacity, desired_width, rectangle.global.zoom, true, true);
             }
             else
             {

@@ -284,9 +284,9 @@ namespace JALVOTRO.UI.Control
         /// Keeps the drag base in line so that a later bar drag does not jump back to an older
         /// offset.
         /// </summary>
-        private void Scroll(Vector2 direction)
+        private void Scroll(Vector2 amount)
         {
-            offset.Vector += direction;
+            offset.Vector += amount;
             last_scroll_offset = offset.Vector;
         }
 

@@ -112,7 +112,7 @@ namespace JALVOTRO.UI.Control
             Vector2 start = offset;
 
             int first = 0;
-            bool flag = false;
+            bool drawn = false;
 
             if (Optimized)
             {
@@ -163,10 +163,10 @@ namespace JALVOTRO.UI.Control
             {
                 if (items[i].GetRectangle().GetDrawRectangle(offset).Intersects(cull))
                 {
-                    flag = true;
+                    drawn = true;
                     items[i].Draw(layer, this.opacity * opacity, offset);
                 }
-                else if (flag)
+                else if (drawn)
                     break;
 
                 switch (direction)
@@ -223,16 +223,16 @@ namespace JALVOTRO.UI.Control
                         break;
                     case Direction.LeftRight:
                         {
-                            var h = items[0].Size.X;
-                            index = (int)(location.X / h);
-                            location.X -= h * index;
+                            var w = items[0].Size.X;
+                            index = (int)(location.X / w);
+                            location.X -= w * index;
                         }
                         break;
                     case Direction.RightLeft:
                         {
-                            var h = items[0].Size.X;
-                            index = (int)((rectangle.@global.Size.X - rectangle.@global.padding.right - location.X) / h);
-                            location.X += h * index;
+                            var w = items[0].Size.X;
+                            index = (int)((rectangle.@global.Size.X - rectangle.@global.padding.right - location.X) / w);
+                            location.X += w * index;
                         }
                         break;
                 }

@@ -633,21 +633,21 @@ namespace JALVOTRO.UI.Control
             // The first glyph counts both side bearings; later glyphs use the right bearing plus
             // font spacing.
             float w = (font[text[0]].Width + font[text[0]].LeftSideBearing + font[text[0]].RightSideBearing) * Zoom;
-            float w2 = pos.X + w;
+            float glyph_end = pos.X + w;
             for (int i = 1; i < text.Length; i++)
             {
-                if (Ui.Mouse.Position.X <= w2)
+                if (Ui.Mouse.Position.X <= glyph_end)
                 {
                     // A click in the left half of a glyph puts the cursor before it, in the right
                     // half after it.
-                    if (Ui.Mouse.Position.X <= w2 - (w / 2))
+                    if (Ui.Mouse.Position.X <= glyph_end - (w / 2))
                         return i - 1;
                     else
                         return i;
                 }
 
                 w = (font[text[i]].Width + font[text[i]].RightSideBearing + font.Spacing) * Zoom;
-                w2 += w;
+                glyph_end += w;
             }
 
             return text.Length;
