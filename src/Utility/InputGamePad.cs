@@ -700,9 +700,9 @@ namespace JALVOTRO.Utility {
         private void CheckForCancel() {
             var pad = GamePad.GetState(0);
             if (!left_cancel) {
-                var l = pad.IsButtonDown(Buttons.RightTrigger);
+                var right_trigger = pad.IsButtonDown(Buttons.RightTrigger);
                 // The right trigger also counts as a left click.
-                InputKey.NextState(ref left, state.LeftButton == ButtonState.Pressed | l);
+                InputKey.NextState(ref left, state.LeftButton == ButtonState.Pressed | right_trigger);
             }
             // Once cancelled, left stays Up until both the mouse button and the left trigger are
             // up. left_cancel_this_frame marks only the first cancelled frame.

@@ -81,22 +81,22 @@ namespace JALVOTRO.Utility
         /// </summary>
         private void GetDouble(TouchCollection collection)
         {
-            if (collection.FindById(this.touch_a.Id, out TouchLocation touch_a))
+            if (collection.FindById(this.touch_a.Id, out TouchLocation found_a))
             {
-                this.touch_a = touch_a;
+                this.touch_a = found_a;
             }
 
-            if (collection.FindById(this.touch_b.Id, out TouchLocation touch_b))
+            if (collection.FindById(this.touch_b.Id, out TouchLocation found_b))
             {
-                this.touch_b = touch_b;
+                this.touch_b = found_b;
             }
 
-            if (touch_a.Id == 0)
+            if (found_a.Id == 0)
             {
                 this.touch_a = GetNext(collection);
             }
 
-            if (touch_b.Id == 0)
+            if (found_b.Id == 0)
             {
                 this.touch_b = GetNext(collection);
             }

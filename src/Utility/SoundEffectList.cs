@@ -132,13 +132,13 @@ namespace JALVOTRO.Utility
         {
             // The world position is projected through the camera and measured from the screen
             // center.
-            Vector3 center = Vector3.Transform(position, camera);
-            Vector2 vector = new Vector2(center.X, center.Y);
-            vector -= screen_size / 2f;
+            Vector3 projected = Vector3.Transform(position, camera);
+            Vector2 from_center = new Vector2(projected.X, projected.Y);
+            from_center -= screen_size / 2f;
 
-            sound.Instance.Pan = GetPan(vector, screen_size);
+            sound.Instance.Pan = GetPan(from_center, screen_size);
 
-            float max_strength = GetMaxStrength(vector, screen_size);
+            float max_strength = GetMaxStrength(from_center, screen_size);
             if (strength > max_strength)
             {
                 strength = max_strength;
@@ -156,8 +156,8 @@ namespace JALVOTRO.Utility
         /// </summary>
         internal static float GetMaxStrength(Vector2 center, Vector2 screen_size)
         {
-            float max_distance = center.Length();
-            return MathHelper.Clamp(1f - max_distance / (screen_size.X + screen_size.Y) / 1.5f, 0f, 1f);
+            float distance = center.Length();
+            return MathHelper.Clamp(1f - distance / (screen_size.X + screen_size.Y) / 1.5f, 0f, 1f);
         }
     }
 }
